@@ -1,0 +1,113 @@
+namespace Torrelio.Net.Hicp
+{
+    using System;
+    using System.Net.NetworkInformation;
+    using Utilities;
+
+    /// <summary>
+    /// Lazily created singleton, so the native callback is registered only once per process.
+    /// </summary>
+    internal class HicpWrapper
+    {
+        private const int NotShicp = 0;
+        /// <summary>
+        /// Kept in a field so the delegate is not collected while native code still holds its
+        /// pointer.
+        /// </summary>
+        private readonly NativeMethods.ShicpEventCallback shicpCallback;
+        private static readonly Lazy<HicpWrapper> _instance = new Lazy<HicpWrapper>(delegate () {
+            return new HicpWrapper();
+        });
+
+        public event EventHandler<ResponseEventArgs> ResponseReceived;
+
+        protected virtual void OnResponseReceived(ResponseEventArgs e)
+        {
+            ResponseReceived?.Invoke(this, e);
+        }
+
+        private HicpWrapper()
+        {
+
+            this.shicpCallback = new NativeMethods.ShicpEventCallback(this.ShicpCallback);
+            NativeMethods.ShicpRegisterCallBack(this.shicpCallback);
+        }
+
+        internal static HicpWrapper Instance => _instance.Value;
+
+        private void ShicpCallback(ShicpCallbackMessage eventMessage, UIntPtr moduleId, ref HicpMacId physicalId, ushort errorCode, IntPtr userValue)
+        {
+            byte mode = 0;
+            BaseModule module = null;
+            HicpResult result;
+            uint moduleId2 = moduleId.ToUInt32();
+            uint ipAddressLength = 0;
+            // ArgumentOutOfRangeException and HicpException are swallowed and the message dropped,
+            // so they never propagate back into the native caller.
+            try
+            {
+                PhysicalAddress physicalAddress = new PhysicalAddress(physicalId.MacId);
+                if (eventMessage == ShicpCallbackMessage.ResponseReceived)
+                {
+                    // A response without an IP address payload is ignored and no event is raised.
+                    result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyIpAddress, moduleId2, out ipAddressLength, false);
+                    if (result == HicpResult.OkResult)
+                    {
+                        result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyShicp, moduleId2, out mode);
+                        if ((result == HicpResult.OkResult) || (result == HicpResult.KeyNotFoundError))
+                        {
+                            BaseModule module2;
+                            // ShicpModule only when the Shicp key exists and is non-zero; a
+                            // missing key or zero means HicpModule.
+                            if ((mode != 0) && (result != HicpResult.KeyNotFoundError))
+                            {
+                                module2 = new ShicpModule(this, moduleId2);
+                            }
+                            else
+                            {
+                                module2 = new HicpModule(this, moduleId2);
+                            }
+                            module = module2;
+                            // The cast relies on ShicpCallbackMessage and ResponseMessage sharing
+                            // numeric values.
+                            ResponseEventArgs args = new ResponseModuleDetectedEventArgs(physicalAddress, (ResponseMessage)eventMessage, module);
+                            this.OnResponseReceived(args);
+                        }
+                    }
+                }
+                else
+                {
+                    ResponseEventArgs e = new ResponseEventArgs(physicalAddress, (ResponseMessage)eventMessage);
+                    this.OnResponseReceived(e);
+                }
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+            }
+            catch (HicpException)
+            {
+            }
+        }
+
+        internal HicpResult StartScan(IntPtr userValue)
+        {
+            return NativeMethods.ShicpSendDiscover(userValue);
+        }
+
+        internal HicpResult MassRestart()
+        {
+            return NativeMethods.ShicpSendMassRestart();
+        }
+
+        internal HicpStartStopResult Start()
+        {
+            return NativeMethods.HicpStart();
+        }
+
+        internal HicpStartStopResult Stop()
+        {
+            return NativeMethods.HicpStop();
+        }
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torrelio.Net.Hicp
+{
+    internal enum ShicpRestartMode
+    {
+        Now,
+        Delayed,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Torrelio.Net.Hicp
+{
+    internal enum ShicpWinkMode
+    {
+        Default        
+    }
+}
