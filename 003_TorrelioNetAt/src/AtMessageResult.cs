@@ -6,6 +6,7 @@ namespace Torrelio.Net.At
     internal enum AtMessageResult
     {
         OK,
+        Ok = OK,
         Error,
     }
 }

@@ -250,7 +250,7 @@ namespace Torrelio.Net.At
 
             try
             {
-                _device.SendPacket(new EthernetPacket(source, destination, (EthernetPacketType)AtEthernetType)
+                ((IInjectionDevice)_device).SendPacket(new EthernetPacket(source, destination, (EthernetType)AtEthernetType)
                 {
                     PayloadData = encoder.GetBytes(command)
                 });
@@ -266,13 +266,13 @@ namespace Torrelio.Net.At
         /// capture. Only AT frames sent to this adapter's own MAC are kept; broadcast frames are
         /// not.
         /// </summary>
-        private void OnPacketCaptured(object sender, CaptureEventArgs e)
+        private void OnPacketCaptured(object sender, PacketCapture e)
         {
-            EthernetPacket packet = Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data) as EthernetPacket;
+            EthernetPacket packet = e.GetPacket().GetPacket() as EthernetPacket;
             // Only accept AT packets addressed to this adapter.
             if (packet != null && (ushort)packet.Type == AtEthernetType)
             {
-                if (packet.DestinationHwAddress.Equals(_macAddress))
+                if (packet.DestinationHardwareAddress.Equals(_macAddress))
                 {
                     lock (_queueLock)
                     {
@@ -312,7 +312,7 @@ namespace Torrelio.Net.At
                 receivedMessage = stringBuilder.ToString();
             }
 
-            AtMessageReceivedEventArgs messageReceived = new AtMessageReceivedEventArgs(this, eth.SourceHwAddress, eth.DestinationHwAddress, receivedMessage);
+            AtMessageReceivedEventArgs messageReceived = new AtMessageReceivedEventArgs(this, eth.SourceHardwareAddress, eth.DestinationHardwareAddress, receivedMessage);
             OnAtMessage(messageReceived);
         }
 
