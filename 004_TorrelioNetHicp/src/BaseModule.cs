@@ -311,7 +311,7 @@ namespace Torrelio.Net.Hicp
         /// Only AuthenticationError keeps its own meaning; every other library failure, including
         /// values not listed, becomes OtherError.
         /// </summary>
-        private static ModuleOperationResult HicpResultToModuleOperationResult(HicpResult hicpResult)
+        private protected static ModuleOperationResult HicpResultToModuleOperationResult(HicpResult hicpResult)
         {
             switch (hicpResult)
             {

@@ -6,6 +6,8 @@ namespace Torrelio.Net.Hicp
     public enum HicpResult
     {
         Success,
+        Ok = Success,
+        OkResult = Success,
         NotStartedError,
         SocketError,
         NoDevicesError,

@@ -7,7 +7,6 @@ namespace Torrelio.Net.Hicp
     using System.Net;
     using System.Net.NetworkInformation;
     using System.Net.Sockets;
-    using Utilities;
 
     /// <summary>
     /// Raises ModuleDetected for each device that answers a discovery. Every instance shares the

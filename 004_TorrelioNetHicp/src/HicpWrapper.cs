@@ -2,7 +2,6 @@ namespace Torrelio.Net.Hicp
 {
     using System;
     using System.Net.NetworkInformation;
-    using Utilities;
 
     /// <summary>
     /// Lazily created singleton, so the native callback is registered only once per process.
