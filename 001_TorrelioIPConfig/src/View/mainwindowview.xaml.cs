@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using Torrelio.IPConfig.ViewModel;
 
 namespace Torrelio.IPConfig.View
@@ -39,6 +40,8 @@ namespace Torrelio.IPConfig.View
             var viewModel = (MainWindowViewModel)DataContext;
             SourceInitialized += viewModel.View_SourceInitialized;
             Closing += viewModel.View_WindowClosing;
+            // The status bar shows this window property, which follows the view model's text.
+            SetBinding(StatusBarTextProperty, new Binding(nameof(MainWindowViewModel.StatusBarText)));
 
             // "Vertical" refers to the left and right edges, and "horizontal" to the top and
             // bottom edges.
