@@ -9,7 +9,7 @@ namespace Torrelio.IPConfig.UI.Components.Model
         /// unknown-error text, which receives the enum value as format argument {0}. A new result
         /// member shows that text until a case is added.
         /// </summary>
-        public static string GetDescription(ModuleOperationResult moduleOperationResult)
+        public static string GetDescription(this ModuleOperationResult moduleOperationResult)
         {
             switch (moduleOperationResult)
             {
