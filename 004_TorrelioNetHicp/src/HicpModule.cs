@@ -174,14 +174,14 @@ namespace Torrelio.Net.Hicp
                 return;
             }
 
-            var label = $"{high}.{low:D2}";
+            var label = $"{high}.{low}";
             if (buildKey.HasValue)
             {
                 result = NativeMethods.GetPayload(buildKey.Value, _id, out uint build, true);
                 ThrowUnlessFoundOrMissing(result);
                 if (result == HicpResult.Success)
                 {
-                    label += $".{build:D2}";
+                    label += $".{build}";
                 }
             }
 
