@@ -9,6 +9,7 @@ namespace Torrelio.Net.At
         /// Read timeout of the capture device in milliseconds.
         /// </summary>
         private const int ReadTimeoutInMilliseconds = 100;
+        private const int EthernetHeaderSizeInBytes = 14;
 
         /// <summary>
         /// Opens the capture device and starts capturing in the background. Any failure to do so is
@@ -18,8 +19,15 @@ namespace Torrelio.Net.At
         {
             try
             {
-                // Immediate delivery, so a module's reply reaches the waiting command at once.
-                _device.Open(DeviceModes.MaxResponsiveness, ReadTimeoutInMilliseconds);
+                // Immediate delivery, so a module's reply reaches the waiting command at once. The
+                // capture length is that of the largest AT frame, which leaves room in the
+                // kernel's buffer for many replies.
+                _device.Open(new DeviceConfiguration
+                {
+                    Mode = DeviceModes.MaxResponsiveness,
+                    ReadTimeout = ReadTimeoutInMilliseconds,
+                    Snaplen = EthernetHeaderSizeInBytes + MaxPayloadSizeInBytes,
+                });
                 _device.StartCapture();
             }
             catch (PcapException exception)
