@@ -27,16 +27,16 @@ namespace Torrelio.DeviceStandIn
 
         private const string Header = "HICP-STANDIN 1 ";
         private readonly List<HicpDevice> _devices;
-        private readonly UdpClient _listener;
+        private readonly Socket _listener;
         private readonly UdpClient _sender;
         private readonly Thread _thread;
 
         private HicpDevices(IList<ModuleSpec> modules)
         {
             _devices = modules.Select(spec => new HicpDevice(spec)).ToList();
-            _listener = new UdpClient(AddressFamily.InterNetwork);
-            _listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _listener.Client.Bind(new IPEndPoint(IPAddress.Parse("127.255.255.255"), Port));
+            _listener = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            _listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _listener.Bind(new IPEndPoint(IPAddress.Parse("127.255.255.255"), Port));
             _sender = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             _thread = new Thread(Receive) { IsBackground = true, Name = "HICP devices" };
             _thread.Start();
@@ -54,20 +54,21 @@ namespace Torrelio.DeviceStandIn
 
         private void Receive()
         {
-            var from = new IPEndPoint(IPAddress.Any, 0);
+            var datagram = new byte[4096];
             while (true)
             {
-                byte[] datagram;
+                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                int length;
                 try
                 {
-                    datagram = _listener.Receive(ref from);
+                    length = _listener.ReceiveFrom(datagram, ref from);
                 }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
                     return;
                 }
 
-                var lines = Encoding.UTF8.GetString(datagram).Split('\n');
+                var lines = Encoding.UTF8.GetString(datagram, 0, length).Split('\n');
                 if (!lines[0].StartsWith(Header, StringComparison.Ordinal))
                 {
                     continue;
@@ -85,7 +86,7 @@ namespace Torrelio.DeviceStandIn
                     {
                         var text = Header + "reply\nmac=" + FormatMac(device.Mac) + "\n" + reply;
                         var bytes = Encoding.UTF8.GetBytes(text);
-                        _sender.Send(bytes, bytes.Length, from);
+                        _sender.Send(bytes, bytes.Length, (IPEndPoint)from);
                     }
                 }
             }
@@ -100,8 +101,8 @@ namespace Torrelio.DeviceStandIn
         public void Dispose()
         {
             _listener.Dispose();
-            _sender.Dispose();
             _thread.Join();
+            _sender.Dispose();
         }
     }
 
