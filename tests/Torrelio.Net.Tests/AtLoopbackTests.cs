@@ -13,9 +13,10 @@ using Xunit;
 namespace Torrelio.Net.Tests
 {
     /// <summary>
-    /// The tests that send AT frames on lo to the device stand-in (capture needs root).
+    /// The tests that send AT frames on lo to the device stand-in (capture needs root). They run
+    /// alone, after the others, so that no other test holds up the capture threads.
     /// </summary>
-    [CollectionDefinition(Name)]
+    [CollectionDefinition(Name, DisableParallelization = true)]
     public sealed class AtLoopbackCollection : ICollectionFixture<AtLoopbackFixture>
     {
         public const string Name = "AT frames on lo";
