@@ -1,6 +1,7 @@
 // Scans for HICP and SHICP modules on the loopback interface and prints each module found; given a
 // MAC, a hostname and, for a module with a password, its password, it applies that hostname to that
-// module. Start the device stand-in first (see README):
+// module. It also scans for AT modules on the loopback interface (raw frames: run it as root) and
+// prints them. Start the device stand-in first (see README):
 //   dotnet run --project examples/Torrelio.Net.Example -- [MAC HOSTNAME [PASSWORD]]
 using System;
 using System.Collections.Concurrent;
@@ -8,6 +9,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
+using Torrelio.Net.At;
 using Torrelio.Net.Hicp;
 using Torrelio.Net.Module;
 
@@ -23,6 +25,7 @@ namespace Torrelio.Net.Example
             using (var scanner = new HicpScanner())
             {
                 var modules = ScanHicp(scanner);
+                await ScanAtAsync();
                 if (args.Length < 2)
                 {
                     return 0;
@@ -68,6 +71,40 @@ namespace Torrelio.Net.Example
             }
 
             return modules;
+        }
+
+        /// <summary>
+        /// Scans for AT modules on the loopback adapter and prints each one found.
+        /// </summary>
+        private static async Task ScanAtAsync()
+        {
+            if (!AtScanner.DependenciesAreInstalled(out var missing))
+            {
+                await Console.Error.WriteLineAsync($"AT scan skipped: {missing} is missing.");
+                return;
+            }
+
+            var found = new ConcurrentDictionary<PhysicalAddress, AtModule>();
+            var scanner = new AtScanner();
+            scanner.ModuleDetected += (sender, e) => found[((AtModule)e.DetectedModule).MacId] = (AtModule)e.DetectedModule;
+            var loopback = scanner.GetNetworkInterfaces().Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback).ToList();
+            try
+            {
+                await scanner.ScanAsync(loopback, CancellationToken.None);
+            }
+            catch (InvalidOperationException e)
+            {
+                await Console.Error.WriteLineAsync($"AT scan failed (capture needs root): {e.Message}");
+                return;
+            }
+
+            var modules = found.Values.OrderBy(m => m.MacId.ToString()).ToArray();
+            Console.WriteLine($"{modules.Length} AT module(s) on loopback:");
+            foreach (var m in modules)
+            {
+                Console.WriteLine($"  {BitConverter.ToString(m.MacId.GetAddressBytes())} '{m.Description}' {string.Join(", ", (m.Versions ?? new VersionInfo[0]).Select(v => v.Name + " " + v.Label))}");
+                Console.WriteLine($"    IP {m.IpAddress}, mask {m.SubnetMask}, gateway {m.DefaultGateway}, DHCP {(m.IsDhcpMode ? "on" : "off")}, DHCP server {m.DhcpServerMode}, hostname '{m.Hostname}'");
+            }
         }
     }
 }
