@@ -15,11 +15,6 @@ namespace Torrelio.IPConfig.UI.Components.Converters
     public sealed class IPAddressToStringConverter : IValueConverter
     {
         /// <summary>
-        /// Whether empty text is written back as a null address; otherwise it is rejected.
-        /// </summary>
-        public Boolean AcceptEmptyStringAsNull { get; set; }
-
-        /// <summary>
         /// A null address shows as empty text.
         /// </summary>
         public Object Convert(Object value, Type targetType, Object parameter, CultureInfo culture)
@@ -32,7 +27,7 @@ namespace Torrelio.IPConfig.UI.Components.Converters
 
         /// <summary>
         /// Accepts four dot-separated decimal numbers, for example "192.168.0.10". Returning
-        /// UnsetValue rejects the input, so the bound source keeps its old value.
+        /// UnsetValue rejects the input (empty text too), so the bound source keeps its old value.
         /// </summary>
         public Object ConvertBack(Object value, Type targetType, Object parameter, CultureInfo culture)
         {
@@ -40,10 +35,8 @@ namespace Torrelio.IPConfig.UI.Components.Converters
                 throw new ArgumentException("The value type must be String, not " + value.GetType().Name + ".", nameof(value));
 
             var text = ((String)value)?.Trim();
-            if (String.IsNullOrEmpty(text))
-                return AcceptEmptyStringAsNull ? null : DependencyProperty.UnsetValue;
-
-            if (text.Split('.').Length == 4
+            if (!String.IsNullOrEmpty(text)
+                && text.Split('.').Length == 4
                 && IPAddress.TryParse(text, out var address)
                 && address.AddressFamily == AddressFamily.InterNetwork)
                 return address;
