@@ -902,12 +902,9 @@ namespace Torrelio.Net.At
                 {
                     throw new System.IO.IOException($"Unexpected number of product names: Expected {1}, received {strings.Count}.");
                 }
-
-                return (result, name);
             }
 
-            // A module that does not answer the query gives UnknownResult, as the other readers do.
-            return (ModuleOperationResult.UnknownResult, name);
+            return (result, name);
         }
 
         /// <summary>

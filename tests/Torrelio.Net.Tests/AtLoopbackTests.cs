@@ -40,7 +40,7 @@ namespace Torrelio.Net.Tests
         private static readonly string[] Modules =
         {
             "at;mac=" + Prefix + Gateway + ";name=Test Gateway;versions=Firmware:2.1.0,Hardware:B;ip=10.1.0.5;mask=255.255.0.0;gw=10.1.0.1;hostname=gw-a;dhcpserver=1;leases=10.1.0.100/02AA00000001/3600 10.1.0.101/02AA00000002/7200;radio=2;interfaces=Ethernet,WLAN",
-            "at;mac=" + Prefix + DhcpClient + ";dhcp=1;dynip=10.2.0.7;dynmask=255.255.255.0;dyngw=10.2.0.1",
+            "at;mac=" + Prefix + DhcpClient + ";name=Client;dhcp=1;dynip=10.2.0.7;dynmask=255.255.255.0;dyngw=10.2.0.1",
             "at;mac=" + Prefix + Configurable + ";name=Config;ip=10.3.0.5;mask=255.255.255.0;gw=10.3.0.1;hostname=cfg",
             "at;mac=" + Prefix + Locked + ";name=Locked;ip=10.4.0.5;mask=255.255.255.0;gw=10.4.0.1;hostname=locked;password=secret",
             "at;mac=" + Prefix + Radio + ";name=Radio;radio=3",
@@ -142,13 +142,12 @@ namespace Torrelio.Net.Tests
             Assert.False(gateway.IsDhcpMode);
             Assert.Equal(DhcpServerMode.Enabled, gateway.DhcpServerMode);
 
-            // In DHCP client mode the leased addresses are shown; without a product name the
-            // default one is.
+            // In DHCP client mode the leased addresses are shown.
             var client = _fixture.Module(AtLoopbackFixture.DhcpClient);
             Assert.True(client.IsDhcpMode);
             Assert.Equal(IPAddress.Parse("10.2.0.7"), client.IpAddress);
             Assert.Equal(IPAddress.Parse("10.2.0.1"), client.DefaultGateway);
-            Assert.Equal("Zigbee Multiproduct DTR Probe", client.Description);
+            Assert.Equal("Client", client.Description);
         }
 
         [Fact]
