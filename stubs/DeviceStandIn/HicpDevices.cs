@@ -136,6 +136,9 @@ namespace Torrelio.DeviceStandIn
         /// <summary>Gets how often the module restarted.</summary>
         public int Restarts { get; private set; }
 
+        /// <summary>Gets the mode ("now" or "delayed") of the last restart the module was told.</summary>
+        public string RestartMode { get; private set; }
+
         /// <summary>Gets one of the module's settings by its file key.</summary>
         public string Get(string key)
         {
@@ -163,9 +166,9 @@ namespace Torrelio.DeviceStandIn
                     case "wink":
                         if (!_shicp)
                         {
-                            // A legacy module winks without answering, and rejects a wrong password.
+                            // A legacy module winks without answering; a wrong password does not wink.
                             Winks += authorised ? 1 : 0;
-                            return authorised ? null : "message=rejected\n";
+                            return null;
                         }
                         if (_spec.Get("wink", "1") != "1")
                         {
@@ -174,7 +177,11 @@ namespace Torrelio.DeviceStandIn
                         Winks += authorised ? 1 : 0;
                         return authorised ? "message=winked\n" : "message=authfailed\n";
                     case "restart":
-                        Restarts += _shicp && authorised ? 1 : 0;
+                        if (_shicp && authorised)
+                        {
+                            Restarts++;
+                            RestartMode = fields["mode"];
+                        }
                         return !_shicp ? null : authorised ? "message=restarted\n" : "message=authfailed\n";
                     case "massrestart":
                         Restarts += _shicp ? 1 : 0;

@@ -216,9 +216,9 @@ namespace Torrelio.Net.Tests
         }
 
         [Theory]
-        [InlineData(RestartMode.Default)]
-        [InlineData(RestartMode.Delayed)]
-        public async Task Restart_DeviceRestarts(RestartMode mode)
+        [InlineData(RestartMode.Default, "now")]
+        [InlineData(RestartMode.Delayed, "delayed")]
+        public async Task Restart_DeviceRestartsInTheGivenMode(RestartMode mode, string deviceMode)
         {
             using (var scanner = new HicpScanner())
             {
@@ -227,6 +227,7 @@ namespace Torrelio.Net.Tests
 
                 Assert.Equal(ModuleOperationResult.Success, await module.Restart(mode, Timeout));
                 Assert.Equal(before + 1, _devices[HicpDevicesFixture.Gateway].Restarts);
+                Assert.Equal(deviceMode, _devices[HicpDevicesFixture.Gateway].RestartMode);
             }
         }
 
