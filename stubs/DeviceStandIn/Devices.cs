@@ -1,3 +1,5 @@
+// Part of the device stand-in (stubs/DeviceStandIn), not a device: starts the HICP/SHICP and AT
+// halves for the modules of the file.
 using System;
 using System.Collections.Generic;
 using System.Linq;

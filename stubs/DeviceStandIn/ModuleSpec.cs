@@ -1,3 +1,5 @@
+// Part of the device stand-in (stubs/DeviceStandIn), not a device: one module line of its file,
+// which says which module the stand-in plays and with what settings.
 using System;
 using System.Collections.Generic;
 using System.IO;
