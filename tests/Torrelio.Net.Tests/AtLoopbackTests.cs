@@ -114,7 +114,7 @@ namespace Torrelio.Net.Tests
         public AtLoopbackTests(AtLoopbackFixture fixture) => _fixture = fixture;
 
         [Fact]
-        public void Dependencies_are_found_and_loopback_is_offered()
+        public void DependenciesAreInstalled_LibpcapInstalled_AreFoundAndLoopbackIsOffered()
         {
             Assert.True(AtScanner.DependenciesAreInstalled(out var missing));
             Assert.Null(missing);
@@ -122,7 +122,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public void Scan_raises_each_module_with_its_loaded_configuration()
+        public void ScanAsync_ModulesOnLoopback_RaisesEachModuleWithItsLoadedConfiguration()
         {
             var (_, messages) = Assert.Single(_fixture.ScanResults);
             foreach (var mac in new[] { AtLoopbackFixture.Gateway, AtLoopbackFixture.DhcpClient, AtLoopbackFixture.Configurable, AtLoopbackFixture.Locked, AtLoopbackFixture.Radio })
@@ -151,7 +151,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task ApplyConfiguration_changes_the_device_and_Discard_restores_the_loaded_values()
+        public async Task ApplyConfiguration_ChangedValues_ChangesTheDeviceAndDiscardRestoresTheLoadedValues()
         {
             var module = _fixture.Module(AtLoopbackFixture.Configurable);
             module.IpAddress = IPAddress.Parse("10.3.0.9");
@@ -179,7 +179,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task Changes_run_inside_a_login_and_a_wrong_password_fails()
+        public async Task Changes_ProtectedModule_RunInsideALoginAndAWrongPasswordFails()
         {
             var module = _fixture.Module(AtLoopbackFixture.Locked);
             module.StorePersistently = false;
@@ -204,7 +204,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task Module_commands_read_the_device()
+        public async Task ModuleCommands_Gateway_ReadTheDevice()
         {
             var module = _fixture.Module(AtLoopbackFixture.Gateway);
             var timeout = AtLoopbackFixture.Timeout;
@@ -230,7 +230,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task Radio_mode_restart_and_factory_reset_change_the_device()
+        public async Task SetRadioModeRestartAndFactoryReset_RadioModule_ChangeTheDevice()
         {
             var module = _fixture.Module(AtLoopbackFixture.Radio);
             var timeout = AtLoopbackFixture.Timeout;

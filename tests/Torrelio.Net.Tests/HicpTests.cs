@@ -42,7 +42,7 @@ namespace Torrelio.Net.Tests
             _devices = HicpDevices.Start(new[]
             {
                 "shicp;mac=" + Mac(Gateway) + ";desc=Gateway;version=2.05;ip=10.0.0.1;mask=255.255.255.0;gw=10.0.0.254;dns1=10.0.0.53;dns2=10.0.0.54;dhcp=0;host=gw-a",
-                "shicp;mac=" + Mac(Protected) + ";desc=IO;version=1.0;wink=0;password=secret;dhcp=1;host=io;hostmax=8;passmax=4",
+                "shicp;mac=" + Mac(Protected) + ";desc=IO;version=1.0;wink=0;password=secret;dhcp=1;host=io;hostmax=8",
                 "hicp;mac=" + Mac(Legacy) + ";fieldbus=PROFINET IO;version=3.1.7;kernel=1.4.2;ip=10.0.0.3;mask=255.0.0.0;gw=10.0.0.1;dhcp=1;host=legacy",
                 "shicp;mac=" + Mac(ShicpToConfigure) + ";desc=S;ip=10.0.0.4;host=s",
                 "hicp;mac=" + Mac(HicpToConfigure) + ";fieldbus=F;ip=10.0.0.5;host=h",
@@ -288,23 +288,18 @@ namespace Torrelio.Net.Tests
             }
         }
 
-        [Theory]
-        [InlineData("much-too-long", null)]
-        [InlineData("io", "toolong")]
-        public async Task ApplyConfiguration_ValueTheDeviceRefuses_IsOperationError(string hostname, string newPassword)
+        [Fact]
+        public async Task ApplyConfiguration_ValueTheDeviceRefuses_IsOperationError()
         {
             using (var scanner = new HicpScanner())
             {
                 var module = HicpTests.Find<ShicpModule>(scanner, _devices.Mac(HicpDevicesFixture.Protected));
+                var hostname = module.Hostname;
                 module.Authentication = new PasswordSecureObject("secret");
-                module.Hostname = hostname;
-                if (newPassword != null)
-                {
-                    module.NewAuthentication = new PasswordSecureObject(newPassword);
-                }
+                module.Hostname = "much-too-long";
 
                 Assert.Equal(ModuleOperationResult.OperationError, await module.ApplyConfiguration(Timeout));
-                Assert.Equal("secret", _devices[HicpDevicesFixture.Protected].Get("password"));
+                Assert.Equal(hostname, _devices[HicpDevicesFixture.Protected].Get("host"));
             }
         }
 

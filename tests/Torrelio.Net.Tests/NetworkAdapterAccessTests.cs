@@ -21,7 +21,7 @@ namespace Torrelio.Net.Tests
             => NetworkAdapterAccess.CreateNetworkAdapterLockAsync(AtLoopbackFixture.LoopbackAdapter, PhysicalAddress.Parse(mac), token);
 
         [Fact]
-        public async Task A_destination_is_locked_once_at_a_time_and_requests_are_granted_in_order()
+        public async Task CreateNetworkAdapterLockAsync_SameDestination_IsLockedOnceAtATimeAndRequestsAreGrantedInOrder()
         {
             var first = await Lock("020000000C01").WaitAsync(Wait);
             (await Lock("020000000C02").WaitAsync(Wait)).Dispose();
@@ -40,7 +40,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task A_broadcast_waits_for_singlecasts_and_admits_only_unlocked_addresses()
+        public async Task CreateNetworkAdapterLockAsync_Broadcast_WaitsForSinglecastsAndAdmitsOnlyUnlockedAddresses()
         {
             var single = await Lock("020000000C03").WaitAsync(Wait);
             var broadcastRequest = Lock("FFFFFFFFFFFF");
@@ -62,7 +62,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public async Task A_canceled_request_does_not_hold_up_the_next_one()
+        public async Task CreateNetworkAdapterLockAsync_CanceledRequest_DoesNotHoldUpTheNextOne()
         {
             var first = await Lock("020000000C05").WaitAsync(Wait);
             using (var cancellation = new CancellationTokenSource())
@@ -79,7 +79,7 @@ namespace Torrelio.Net.Tests
         }
 
         [Fact]
-        public void Removing_a_lock_that_is_not_held_throws()
+        public void RemoveLock_LockNotHeld_ThrowsInvalidOperationException()
         {
             Assert.Throws<InvalidOperationException>(() => NetworkAdapterAccess.RemoveLock(AtLoopbackFixture.LoopbackAdapter, PhysicalAddress.Parse("020000000C07")));
         }
