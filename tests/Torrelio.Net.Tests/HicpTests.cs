@@ -91,6 +91,9 @@ namespace Torrelio.Net.Tests
             Assert.Equal(HicpResult.Success, scanner.StartScan(scanner.GetNetworkInterfaces().ToList()));
             allFound.Wait(Timeout);
             scanner.ModuleDetected -= handler;
+            // A new module hears its own discovery reply on the receive thread right after
+            // ModuleDetected; a command sent before that would take that reply for its answer.
+            Thread.Sleep(100);
             return found;
         }
 
