@@ -49,11 +49,6 @@ namespace Torrelio.Net.Hicp
         public override string Description => _fieldbusType;
 
         /// <summary>
-        /// Gets the native library's id of the module.
-        /// </summary>
-        public uint Id => _id;
-
-        /// <summary>
         /// Gets the versions: "Module", "Kernel" and "Protocol", those the module reported.
         /// </summary>
         public override IReadOnlyList<VersionInfo> Versions => _versions;

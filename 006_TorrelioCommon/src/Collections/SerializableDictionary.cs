@@ -17,13 +17,6 @@ namespace TORRELIO.Common.Collections
         private const string ValueElementName = "Value";
 
         /// <summary>
-        /// Creates an empty dictionary.
-        /// </summary>
-        public SerializableDictionary()
-        {
-        }
-
-        /// <summary>
         /// No schema is provided.
         /// </summary>
         public XmlSchema GetSchema()

@@ -6,8 +6,8 @@ namespace TORRELIO.Common.Wpf
     /// <summary>
     /// Activates, for the lifetime of the instance, an activation context that binds the common
     /// controls version 6, so native dialogs shown within the scope (such as task dialogs) get the
-    /// visual styles. Where no such context can be made, for example off Windows, it does nothing.
-    /// Dispose on the thread that created it.
+    /// visual styles. Where no such context can be made, it does nothing. Dispose on the thread
+    /// that created it.
     /// </summary>
     public sealed class EnableThemingInScope : IDisposable
     {
@@ -30,36 +30,26 @@ namespace TORRELIO.Common.Wpf
         /// </summary>
         public EnableThemingInScope(bool enable)
         {
-            if (!enable || Environment.OSVersion.Platform != PlatformID.Win32NT)
+            if (!enable)
                 return;
 
-            try
+            var actCtx = new ActCtx
             {
-                var actCtx = new ActCtx
-                {
-                    Size = Marshal.SizeOf(typeof(ActCtx)),
-                    Flags = ActCtxFlagAssemblyDirectoryValid | ActCtxFlagResourceNameValid,
-                    Source = "shell32.dll",
-                    AssemblyDirectory = Environment.SystemDirectory,
-                    ResourceName = new IntPtr(CommonControlsManifestResourceId),
-                };
+                Size = Marshal.SizeOf(typeof(ActCtx)),
+                Flags = ActCtxFlagAssemblyDirectoryValid | ActCtxFlagResourceNameValid,
+                Source = "shell32.dll",
+                AssemblyDirectory = Environment.SystemDirectory,
+                ResourceName = new IntPtr(CommonControlsManifestResourceId),
+            };
 
-                var context = CreateActCtx(ref actCtx);
-                if (context == InvalidHandleValue)
-                    return;
+            var context = CreateActCtx(ref actCtx);
+            if (context == InvalidHandleValue)
+                return;
 
-                if (ActivateActCtx(context, out this.cookie))
-                    this.activationContext = context;
-                else
-                    ReleaseActCtx(context);
-            }
-            catch (DllNotFoundException)
-            {
-                // No activation contexts here: the scope stays inactive.
-            }
-            catch (EntryPointNotFoundException)
-            {
-            }
+            if (ActivateActCtx(context, out this.cookie))
+                this.activationContext = context;
+            else
+                ReleaseActCtx(context);
         }
 
         /// <summary>

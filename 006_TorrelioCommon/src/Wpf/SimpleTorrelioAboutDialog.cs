@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -21,10 +20,6 @@ namespace TORRELIO.Common.Wpf
                 throw new ArgumentNullException(nameof(assembly));
 
             var product = assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product;
-            if (string.IsNullOrEmpty(product))
-                product = assembly.GetCustomAttribute<AssemblyTitleAttribute>()?.Title;
-            if (string.IsNullOrEmpty(product))
-                product = Path.GetFileNameWithoutExtension(assembly.Location);
             var copyright = assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
 
             if (owner != null)
