@@ -51,14 +51,17 @@ namespace Torrelio.Net.At
 
 			// The wait for the lock ends at the timeout or on the caller's token, whichever fires
 			// first.
-			NetworkAdapterLock temporaryLock = existingLock == null ?
-				await NetworkAdapterAccess.CreateNetworkAdapterLockAsync(
-					NetworkAdapter,
-					destination,
-					CancellationTokenSource
-						.CreateLinkedTokenSource(new CancellationTokenSource(timeout).Token, cancellationToken)
-						.Token) :
-				null;
+			NetworkAdapterLock temporaryLock;
+			using (CancellationTokenSource timeoutSource = new CancellationTokenSource(timeout))
+			using (CancellationTokenSource lockWaitSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutSource.Token, cancellationToken))
+			{
+				temporaryLock = existingLock == null ?
+					await NetworkAdapterAccess.CreateNetworkAdapterLockAsync(
+						NetworkAdapter,
+						destination,
+						lockWaitSource.Token) :
+					null;
+			}
 			try
 			{
 				// Time spent waiting for the lock counts against the timeout. For example, a 2 s

@@ -324,7 +324,7 @@ namespace Torrelio.Net.At
                             string.Concat(messages.Where(item => { return !TryExtractMessageResult(item, out _); }))
                                 .Split(new[] { "\r\n" },
                                     StringSplitOptions.RemoveEmptyEntries);
-                        break;
+                        return (ModuleOperationResult.Success, responseListContent);
                     default:
                         // Register replies carry a bare value without an identity, so the raw
                         // messages are returned unparsed.

@@ -228,7 +228,7 @@ namespace Torrelio.Net.At
         /// </summary>
         /// <param name="other">The <see cref="AtModule">AtModule</see> to compare with this instance.</param>
         /// <returns>Value indicating whether or not the specified <see cref="AtModule"/> is equal to this instance.</returns>
-        public bool Equals(AtModule other) => other != null && ReferenceEquals(ModuleAddress, other.ModuleAddress);
+        public bool Equals(AtModule other) => other != null && EqualityComparer<PhysicalAddress>.Default.Equals(ModuleAddress, other.ModuleAddress);
 
         /// <summary>
         /// Sends a raw command under the adapter lock, without login, and returns the module's

@@ -95,7 +95,7 @@ namespace Torrelio.Net.At
                     // other adapters' results are still returned.
                     return (ModuleOperationResult.Unknown, null);
                 }
-            }, cancellationToken).ConfigureAwait(false);
+            }).ConfigureAwait(false);
         }
 
         private static readonly object _scanStartedLock = new object();

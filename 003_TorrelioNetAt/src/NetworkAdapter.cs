@@ -326,7 +326,9 @@ namespace Torrelio.Net.At
             {
                 try
                 {
-                    await _signalPacketsToProcess.WaitAsync(_cts.Token);
+                    // The loop goes on off the caller's context, so Cleanup's Wait on that thread
+                    // cannot block it.
+                    await _signalPacketsToProcess.WaitAsync(_cts.Token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {
@@ -336,7 +338,15 @@ namespace Torrelio.Net.At
                 // Dequeue outside the lock to minimize the wait time for the lock.
                 while (_packetQueue.TryDequeue(out EthernetPacket packet) && !_cts.IsCancellationRequested)
                 {
-                    ProcessPacket(packet);
+                    try
+                    {
+                        ProcessPacket(packet);
+                    }
+                    catch (Exception)
+                    {
+                        // A subscriber's exception drops only this message; later packets are
+                        // still delivered.
+                    }
                 }
 
                 // Reset happens only if the queue is still empty under the lock. A packet that

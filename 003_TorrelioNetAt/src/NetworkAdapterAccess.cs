@@ -78,8 +78,8 @@ namespace Torrelio.Net.At
             }
 
             /// <summary>
-            /// Grants at most one queued request per call, strictly in queue order, so a blocked
-            /// head request also blocks every request behind it.
+            /// Grants or fails queued requests strictly in queue order until the head has to wait,
+            /// so a blocked head request also blocks every request behind it.
             /// </summary>
             void LockIfUnlocked()
             {
@@ -106,6 +106,7 @@ namespace Torrelio.Net.At
                         _broadcastLock = new NetworkAdapterLock(_source, nextDestination);
                         _source.BeginCommunication();
                         nextTcs.SetResult(_broadcastLock);
+                        LockIfUnlocked();
                         return;
                     }
 
@@ -122,6 +123,7 @@ namespace Torrelio.Net.At
                     {
                         _ = _queueForLockRequests.Dequeue();
                         nextTcs.SetException(new NetworkAdapterBusyException($"The address {nextDestination} was not unlocked for singlecasting on adapter {_source}."));
+                        LockIfUnlocked();
                         return;
                     }
 
@@ -135,6 +137,7 @@ namespace Torrelio.Net.At
                     // EndCommunication in RemoveLock.
                     _source.BeginCommunication();
                     nextTcs.SetResult(exclusiveSinglecastLock);
+                    LockIfUnlocked();
                 }
             }
 
@@ -142,11 +145,13 @@ namespace Torrelio.Net.At
             {
                 if (destination == null) throw new ArgumentNullException(nameof(destination));
 
-                var requestTask = new TaskCompletionSource<NetworkAdapterLock>();
+                // Continuations run off the instance lock, so disposing the registration never
+                // waits for a callback that waits for the lock.
+                var requestTask = new TaskCompletionSource<NetworkAdapterLock>(TaskCreationOptions.RunContinuationsAsynchronously);
                 // Cancellation takes the instance lock so it cannot race with LockIfUnlocked
                 // completing the same request; TrySetCanceled leaves an already granted lock
-                // untouched.
-                _ = cancellationToken.Register(tcsAsObject =>
+                // untouched. The registration is removed once the request is done.
+                using var registration = cancellationToken.Register(tcsAsObject =>
                 {
                     var tcs = (TaskCompletionSource<NetworkAdapterLock>)tcsAsObject;
                     lock (_instanceLock) { _ = tcs.TrySetCanceled(); }

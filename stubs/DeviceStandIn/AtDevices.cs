@@ -1,7 +1,8 @@
 // Stand-in for the AT modules: network modules configured through AT commands carried in raw
 // Ethernet frames of EtherType 0x0666. It plays the "at" modules of the file on the loopback
 // interface `lo` only, through its own capture device, and answers each command line by line,
-// one frame per line, as the modules would. It never opens any other interface.
+// one frame per line (the AT* listing is one line, its commands separated by CRLF), as the modules
+// would. It never opens any other interface.
 //
 // File keys of an "at" line (all optional but mac): mac (12 hex digits), name (product name; a
 // module without one answers ERROR to AT*AMPNAME?), versions (Name:Value,Name:Value), ip, mask,
@@ -182,7 +183,7 @@ namespace Torrelio.DeviceStandIn
                 case "AT":
                     break;
                 case "AT*":
-                    lines.AddRange(Commands);
+                    lines.Add(string.Join("\r\n", Commands));
                     break;
                 case "AT*AILVIE?":
                     lines.AddRange(_spec.Get("versions", "Firmware:1.0.0")

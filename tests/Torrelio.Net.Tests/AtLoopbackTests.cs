@@ -209,6 +209,9 @@ namespace Torrelio.Net.Tests
             var module = _fixture.Module(AtLoopbackFixture.Gateway);
             var timeout = AtLoopbackFixture.Timeout;
 
+            // Loaded again under a new address object, it is still the same module.
+            Assert.Equal(module, await AtModule.CreateAsync(AtLoopbackFixture.LoopbackAdapter, AtLoopbackFixture.Mac(AtLoopbackFixture.Gateway)));
+
             var (sendResult, lines) = await module.SendCommand("AT*ANHN?", timeout);
             Assert.Equal(ModuleOperationResult.Success, sendResult);
             Assert.Equal(new[] { "*ANHN:gw-a", "OK" }, lines);
@@ -221,12 +224,34 @@ namespace Torrelio.Net.Tests
             Assert.Equal(ModuleOperationResult.Success, commandsResult);
             Assert.Contains("AT*ANIP?", commands);
             Assert.Contains("ATS1015=", commands);
+            var (firstResponseResult, firstResponse) = await AtCommand.SendCommandWaitForFirstResponse(module, AtCommand.SupportedCommands, timeout, null);
+            Assert.Equal(ModuleOperationResult.Success, firstResponseResult);
+            Assert.Contains("AT*ANIP?", firstResponse);
 
             var (interfacesResult, interfaces) = await module.GetSupportedCommunicationInterfaces(timeout);
             Assert.Equal(ModuleOperationResult.Success, interfacesResult);
             Assert.Equal(new[] { "Ethernet", "WLAN" }, interfaces);
 
             Assert.Equal((ModuleOperationResult.Success, AtRadioMode.WlanEnabled), await module.GetRadioMode(timeout));
+        }
+
+        [Fact]
+        public async Task SendCommand_MessageSubscriberThrows_LaterRepliesAreStillDelivered()
+        {
+            var module = _fixture.Module(AtLoopbackFixture.Gateway);
+            EventHandler<AtMessageReceivedEventArgs> throwing = (sender, e) => throw new InvalidOperationException();
+            AtLoopbackFixture.LoopbackAdapter.AtMessageReceived += throwing;
+            try
+            {
+                // The throwing subscriber comes first, so this reply never reaches the command.
+                Assert.Equal(ModuleOperationResult.Timeout, (await module.SendCommand("AT*ANHN?", TimeSpan.FromSeconds(1))).operationResult);
+            }
+            finally
+            {
+                AtLoopbackFixture.LoopbackAdapter.AtMessageReceived -= throwing;
+            }
+
+            Assert.Equal(ModuleOperationResult.Success, (await module.SendCommand("AT*ANHN?", AtLoopbackFixture.Timeout)).operationResult);
         }
 
         [Fact]

@@ -32,11 +32,11 @@ namespace Torrelio.Net.Tests
             Assert.False(second.IsCompleted);
             Assert.False(third.IsCompleted);
 
+            // One release grants every request at the head that can go.
             first.Dispose();
             var secondLock = await second.WaitAsync(Wait);
-            Assert.False(third.IsCompleted);
-            secondLock.Dispose();
             (await third.WaitAsync(Wait)).Dispose();
+            secondLock.Dispose();
         }
 
         [Fact]
@@ -76,6 +76,24 @@ namespace Torrelio.Net.Tests
                 first.Dispose();
                 (await behind.WaitAsync(Wait)).Dispose();
             }
+        }
+
+        [Fact]
+        public void RemoveLock_LockTakenOnAThreadWithASynchronizationContext_DoesNotWaitForThatThread()
+        {
+            // Like a UI thread that waits for the removal, the context runs nothing posted to it.
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                Lock("020000000C08").Result.Dispose();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(Wait));
+        }
+
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
         }
 
         [Fact]
