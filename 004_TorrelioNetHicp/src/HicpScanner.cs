@@ -10,7 +10,7 @@ namespace Torrelio.Net.Hicp
 
     /// <summary>
     /// Raises ModuleDetected for each device that answers a discovery. Every instance shares the
-    /// one HicpWrapper; construction starts it and disposal stops it.
+    /// one HicpWrapper; construction starts it and disposal stops it and stops listening to it.
     /// </summary>
     public sealed class HicpScanner : IDisposable
     {
@@ -129,6 +129,7 @@ namespace Torrelio.Net.Hicp
             // the finalizer.
             if (!this.disposedValue)
             {
+                this._wrapper.ResponseReceived -= new EventHandler<ResponseEventArgs>(this.ResponseReceived);
                 this._wrapper.Stop();
                 this.disposedValue = true;
             }
