@@ -69,8 +69,8 @@ namespace Torrelio.IPConfig.UI.Components.ViewModel
             ScanListItems = new ObservableCollection<ScanListViewItemViewModel>();
 
             // ModuleDetected may be raised off the UI thread. This lets WPF accept change
-            // notifications for the collection from other threads, and WPF uses scanListItemsLock
-            // for its own access.
+            // notifications for the collection from other threads; WPF and the changes below take
+            // scanListItemsLock for each access.
             BindingOperations.EnableCollectionSynchronization (ScanListItems, scanListItemsLock);
 
             hicpScanner = new HicpScanner();
@@ -138,7 +138,10 @@ namespace Torrelio.IPConfig.UI.Components.ViewModel
 
             // The list is cleared before the scan starts, so rows from the new scan are never
             // mixed with older ones.
-            ScanListItems.Clear();
+            lock (scanListItemsLock)
+            {
+                ScanListItems.Clear();
+            }
 
             // In single-interface mode the scanner still gets a collection, holding just the
             // selected interface.
@@ -194,7 +197,10 @@ namespace Torrelio.IPConfig.UI.Components.ViewModel
             {
                 throw new NotSupportedException(Invariant($"Only modules implementing {nameof(INetworkIPv4)} is currently supported."));
             }
-            ScanListItems.Add(new ScanListViewItemViewModel(dialogService, asyncCommandErrorHandler, (INetworkIPv4)detectedModule, ModuleCommentContainer));
+            lock (scanListItemsLock)
+            {
+                ScanListItems.Add(new ScanListViewItemViewModel(dialogService, asyncCommandErrorHandler, (INetworkIPv4)detectedModule, ModuleCommentContainer));
+            }
         }
     }
 }

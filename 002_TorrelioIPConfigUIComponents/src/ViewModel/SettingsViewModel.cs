@@ -66,7 +66,7 @@ namespace Torrelio.IPConfig.UI.Components.ViewModel
                     RaisePropertyChanged(nameof(AssemblyTitle));
                     RaisePropertyChanged(nameof(AssemblyVersion));
                     GenerateAboutIcon();
-                    RaisePropertyChanged(nameof(AssemblyTitle));
+                    RaisePropertyChanged(nameof(AboutIcon));
                 }
             }
         }
