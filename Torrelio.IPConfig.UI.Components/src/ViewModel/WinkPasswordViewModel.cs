@@ -71,14 +71,12 @@ namespace Torrelio.IPConfig.UI.Components.ViewModel
             {
                 if (winkModule.IsAuthenticationRequired && !string.IsNullOrEmpty(Password))
                 {
-                    var passwordSecureObject = new PasswordSecureObject(Password);
-                    winkModule.Authentication = passwordSecureObject;
+                    winkModule.Authentication = new PasswordSecureObject(Password);
                 }
             }
             else if (!string.IsNullOrEmpty(Password))
             {
-                var passwordSecureObject = new PasswordSecureObject(Password);
-                winkModule.Authentication = passwordSecureObject;
+                winkModule.Authentication = new PasswordSecureObject(Password);
             }
 
             if (!WinkResult.HasValue)

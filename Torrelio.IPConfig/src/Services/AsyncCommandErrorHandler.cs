@@ -14,11 +14,11 @@ namespace Torrelio.IPConfig.Services
 	/// </summary>
 	class AsyncCommandErrorHandler : IAsyncCommandErrorHandler, IErrorHandler
 	{
-		public bool HandleError(Exception exc)
+		public bool HandleError(Exception exception)
 		{
 			var dialogService = ServiceLocator.Current.GetInstance<IDialogService>();
 			// The dialog is not awaited, so HandleError returns before the user closes it.
-			dialogService.ShowError(exc, Properties.Resources.ErrorMessage_Caption, null, null);
+			dialogService.ShowError(exception, Properties.Resources.ErrorMessage_Caption, null, null);
 			// Always reports the error as handled.
 			return true;
 		}

@@ -70,13 +70,12 @@ namespace Torrelio.IPConfig.View
         {
             // The glass state is read only once, when the window loads. A later theme change does
             // not swap the style.
-            var style =
+            Style =
                 (Style)Resources[
                     SystemParameters.IsGlassEnabled
                         ? AeroMainWindowStyleName
                         : NonAeroMainWindowStyleName
                 ];
-            Style = style;
         }
 
         private void Window_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e)

@@ -120,7 +120,7 @@ namespace Torrelio.IPConfig.ViewModel
 				{
 					// A resize can move the width across the side-by-side threshold, so the layout
 					// is recomputed on every change.
-					UpdateParentDetailMode();
+					UpdateParentDetailsMode();
 				}
 			}
 		}
@@ -361,14 +361,14 @@ namespace Torrelio.IPConfig.ViewModel
 			CurrentLeftViewModel = moduleScanViewModel;
 			CurrentRightViewModel = null;
 
-			UpdateParentDetailMode();
+			UpdateParentDetailsMode();
 		}
 
-		private void UpdateParentDetailMode()
+		private void UpdateParentDetailsMode()
 		{
 			// At most one detail view model is non-null at a time; the order only decides which
 			// wins if that ever changes.
-			ViewModelBase rightViewModel = moduleConfigurationViewModel ?? (ViewModelBase)settingsViewModel ?? (ViewModelBase)winkPasswordViewModel;
+			ViewModelBase rightViewModel = moduleConfigurationViewModel ?? (ViewModelBase)settingsViewModel ?? winkPasswordViewModel;
 			// With no detail view, side-by-side is forced at any width, so the list is never
 			// hidden by an empty pane. The width must be strictly greater than the threshold; at
 			// the exact threshold the views stack.
@@ -406,7 +406,7 @@ namespace Torrelio.IPConfig.ViewModel
 			};
 			settingsViewModel = null;
 			winkPasswordViewModel = null;
-			UpdateParentDetailMode();
+			UpdateParentDetailsMode();
 		}
 
 		
@@ -425,7 +425,7 @@ namespace Torrelio.IPConfig.ViewModel
 		private async void MessageHandler_ConfigurationApplied(ConfigurationApplied configurationApplied)
 		{
 			StatusBarText = Torrelio.IPConfig.UI.Components.Properties.Resources.ApplyConfiguration_Description_Success;
-			// Wait a little while, so the uses has a chance to see the "Success!"-message.
+			// Wait a little while, so the user has a chance to see the "Success!"-message.
 			await Task.Delay(Torrelio.IPConfig.Properties.Settings.Default.ConfigureSuccessDelay);
 			// A scan may already be running or disabled after the delay, so the command is only
 			// run when it can execute.
@@ -441,7 +441,7 @@ namespace Torrelio.IPConfig.ViewModel
 			moduleConfigurationViewModel = null;
 			winkPasswordViewModel = null;
 
-			UpdateParentDetailMode();
+			UpdateParentDetailsMode();
 		}
 
 		private void MessageHandler_WinkPasswordRequired(WinkPasswordRequired winkPasswordRequired)
@@ -450,7 +450,7 @@ namespace Torrelio.IPConfig.ViewModel
 
 			moduleConfigurationViewModel = null;
 			settingsViewModel = null;
-			UpdateParentDetailMode();
+			UpdateParentDetailsMode();
 		}
 
 		private void MessageHandler_ScanningStarted(NotificationMessage notificationMessage)
