@@ -33,16 +33,16 @@ namespace Torrelio.Net.Hicp
         private IEnumerable<NetworkAdapter> GetNetworkAdapters()
         {
             HicpResult result;
-            uint numNic;
+            uint nicCount;
             if (this.disposedValue)
             {
                 throw new ObjectDisposedException(base.GetType().FullName);
             }
-            result = NativeMethods.HicpGetNumberOfNics(out numNic);
+            result = NativeMethods.HicpGetNumberOfNics(out nicCount);
             if (result == HicpResult.OkResult)
             {
                 uint index = 0;
-                while (index < numNic)
+                while (index < nicCount)
                 {
                     yield return new NetworkAdapter(index);
                     index++;
@@ -70,8 +70,7 @@ namespace Torrelio.Net.Hicp
         {
             // Slot numbers passed to HicpSetNetworkDevice start at 0 and stay dense in enumeration
             // order, whatever the native adapter index is.
-            uint adapterId = 0;
-            IntPtr ptr = IntPtr.Zero;
+            uint slot = 0;
             if (this.disposedValue)
             {
                 throw new ObjectDisposedException(this._wrapper.GetType().FullName);
@@ -80,21 +79,21 @@ namespace Torrelio.Net.Hicp
             {
                 throw new ArgumentNullException("networkInterfacesToScan");
             }
-            foreach (NetworkAdapter adapter2 in from item in this.GetNetworkAdapters()
-                                                where networkInterfacesToScan.Any<NetworkInterface>(delegate (NetworkInterface adapter) {
-                                                    return adapter.GetPhysicalAddress().Equals(item.MacIdentity);
+            foreach (NetworkAdapter adapter in from item in this.GetNetworkAdapters()
+                                                where networkInterfacesToScan.Any<NetworkInterface>(delegate (NetworkInterface networkInterface) {
+                                                    return networkInterface.GetPhysicalAddress().Equals(item.MacIdentity);
                                                 })
                                                 select item)
             {
-                string ipAddress = string.Join<int>(".", from item in adapter2.IP.GetAddressBytes() select (int)item);
+                string ipAddress = string.Join<int>(".", from item in adapter.IP.GetAddressBytes() select (int)item);
                 // A failure throws before the discover is sent, leaving earlier adapters already
                 // registered.
-                if (!NativeMethods.HicpSetNetworkDevice(adapterId++, ipAddress))
+                if (!NativeMethods.HicpSetNetworkDevice(slot++, ipAddress))
                 {
-                    throw new InvalidOperationException("Failed to enable the network adapter " + adapter2.Description + ".");
+                    throw new InvalidOperationException("Failed to enable the network adapter " + adapter.Description + ".");
                 }
             }
-            return this._wrapper.StartScan(ptr);
+            return this._wrapper.StartScan(IntPtr.Zero);
         }
 
         public HicpResult SendMassRestart()

@@ -36,11 +36,11 @@ namespace Torrelio.Net.Hicp
 
         private void ShicpCallback(ShicpCallbackMessage eventMessage, UIntPtr moduleId, ref HicpMacId physicalId, ushort errorCode, IntPtr userValue)
         {
-            byte mode = 0;
+            byte shicpKeyValue = 0;
             BaseModule module = null;
             HicpResult result;
-            uint moduleId2 = moduleId.ToUInt32();
-            uint ipAddressLength = 0;
+            uint id = moduleId.ToUInt32();
+            uint ipAddress = 0;
             // ArgumentOutOfRangeException and HicpException are swallowed and the message dropped,
             // so they never propagate back into the native caller.
             try
@@ -49,35 +49,31 @@ namespace Torrelio.Net.Hicp
                 if (eventMessage == ShicpCallbackMessage.ResponseReceived)
                 {
                     // A response without an IP address payload is ignored and no event is raised.
-                    result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyIpAddress, moduleId2, out ipAddressLength, false);
+                    result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyIpAddress, id, out ipAddress, false);
                     if (result == HicpResult.OkResult)
                     {
-                        result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyShicp, moduleId2, out mode);
+                        result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyShicp, id, out shicpKeyValue);
                         if ((result == HicpResult.OkResult) || (result == HicpResult.KeyNotFoundError))
                         {
-                            BaseModule module2;
                             // ShicpModule only when the Shicp key exists and is non-zero; a
                             // missing key or zero means HicpModule.
-                            if ((mode != 0) && (result != HicpResult.KeyNotFoundError))
+                            if ((shicpKeyValue != NotShicp) && (result != HicpResult.KeyNotFoundError))
                             {
-                                module2 = new ShicpModule(this, moduleId2);
+                                module = new ShicpModule(this, id);
                             }
                             else
                             {
-                                module2 = new HicpModule(this, moduleId2);
+                                module = new HicpModule(this, id);
                             }
-                            module = module2;
                             // The cast relies on ShicpCallbackMessage and ResponseMessage sharing
                             // numeric values.
-                            ResponseEventArgs args = new ResponseModuleDetectedEventArgs(physicalAddress, (ResponseMessage)eventMessage, module);
-                            this.OnResponseReceived(args);
+                            this.OnResponseReceived(new ResponseModuleDetectedEventArgs(physicalAddress, (ResponseMessage)eventMessage, module));
                         }
                     }
                 }
                 else
                 {
-                    ResponseEventArgs e = new ResponseEventArgs(physicalAddress, (ResponseMessage)eventMessage);
-                    this.OnResponseReceived(e);
+                    this.OnResponseReceived(new ResponseEventArgs(physicalAddress, (ResponseMessage)eventMessage));
                 }
             }
             catch (ArgumentOutOfRangeException)

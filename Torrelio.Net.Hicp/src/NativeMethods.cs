@@ -120,7 +120,7 @@ namespace Torrelio.Net.Hicp
         /// <summary>
         /// Adds a string to the configure request.
         /// </summary>
-        internal static HicpResult SetPayLoad(ShicpConfigureRequestKey key, string value)
+        internal static HicpResult SetPayload(ShicpConfigureRequestKey key, string value)
             => ShicpSetPayloadString(key, value ?? string.Empty);
 
         /// <summary>

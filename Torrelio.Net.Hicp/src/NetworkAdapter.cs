@@ -16,10 +16,10 @@ namespace Torrelio.Net.Hicp
             // The buffer capacity and the length passed to HicpGetNicInfo must stay equal; 128
             // characters bound the description.
             var sb = new StringBuilder(128);
-            var resItf =
+            var result =
                 NativeMethods.HicpGetNicInfo(index, out var ipRaw, out var macIdRaw, sb, 128);
 
-            if (resItf == HicpResult.Ok)
+            if (result == HicpResult.Ok)
             {
                 // The native call returns the address in host order, while IPAddress(long) expects
                 // network order, so the bytes are swapped on little endian hosts.
@@ -39,7 +39,7 @@ namespace Torrelio.Net.Hicp
             {
                 // A failed lookup throws, so an instance always carries data read from the
                 // adapter; the field defaults are never seen by callers.
-                throw new HicpException(resItf);
+                throw new HicpException(result);
             }
         }
 

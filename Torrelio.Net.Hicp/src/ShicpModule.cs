@@ -178,7 +178,7 @@ namespace Torrelio.Net.Hicp
             if (result == HicpResult.Success)
             {
                 // Any nonzero auth byte means a password is needed.
-                return needsAuthentication != NoAuthentiction;
+                return needsAuthentication != NoAuthentication;
             }
             throw new HicpException(result);
         }
@@ -263,16 +263,16 @@ namespace Torrelio.Net.Hicp
                 }
             }
 
-            ShicpRestartMode mode2;
+            ShicpRestartMode shicpMode;
             switch (mode)
             {
-                case RestartMode.Default: mode2 = ShicpRestartMode.Now; break;
-                case RestartMode.Delayed: mode2 = ShicpRestartMode.Delayed; break;
+                case RestartMode.Default: shicpMode = ShicpRestartMode.Now; break;
+                case RestartMode.Delayed: shicpMode = ShicpRestartMode.Delayed; break;
                 // Only Default and Delayed map onto a native restart mode.
                 default: throw new InvalidOperationException(string.Format("Unsupported restart mode '{0}'.", mode));
             }
 
-            return NativeMethods.ShicpSendRestart(new UIntPtr(_id), mode2, ref shicpRequest);
+            return NativeMethods.ShicpSendRestart(new UIntPtr(_id), shicpMode, ref shicpRequest);
         }
 
         public Task<ModuleOperationResult> ApplyConfiguration(TimeSpan timeout)
@@ -347,12 +347,12 @@ namespace Torrelio.Net.Hicp
             // cleared again by a discard.
             if (result == HicpResult.Success && NewPasswordAssigned)
             {
-                result = NativeMethods.SetPayLoad(ShicpConfigureRequestKey.ConfigureKeyPassword, NewAuthentication.PasswordAsString);
+                result = NativeMethods.SetPayload(ShicpConfigureRequestKey.ConfigureKeyPassword, NewAuthentication.PasswordAsString);
             }
             
             if (result == HicpResult.Success)
             {
-                result = NativeMethods.SetPayLoad(ShicpConfigureRequestKey.ConfigureKeyHostname, _newHostname);
+                result = NativeMethods.SetPayload(ShicpConfigureRequestKey.ConfigureKeyHostname, _newHostname);
             }
 
             if (result == HicpResult.Success)
@@ -461,7 +461,7 @@ namespace Torrelio.Net.Hicp
             return result;
         }
 
-        private const int NoAuthentiction = 0;
+        private const int NoAuthentication = 0;
         private const byte DhcpEnable = 1;
         private const byte DhcpDisable = 0;
     }
