@@ -76,11 +76,11 @@ namespace Torrelio.Net.At
 
         public const string DhcpMode = "ANDHCP";
         public const string DhcpModeQuery = "AT*ANDHCP?";
-        public const string SetDchpMode = "AT*ANDHCP=";
+        public const string SetDhcpMode = "AT*ANDHCP=";
 
-        public const string DchpStart = "ANDHCPSTA";
-        public const string DchpStartQuery = "AT*ANDHCPSTA?";
-        public const string SetDchpStart = "AT*ANDHCPSTA=";
+        public const string DhcpStart = "ANDHCPSTA";
+        public const string DhcpStartQuery = "AT*ANDHCPSTA?";
+        public const string SetDhcpStart = "AT*ANDHCPSTA=";
 
         //Module:
         public const string FactoryReset = "AT&F";
@@ -217,11 +217,11 @@ namespace Torrelio.Net.At
 
             //Search the result considering that every command could have a lower case or under case
             //The command identity should be return without any * or +
-            var res = Regex.Match(message, @"^\*?\s*(?:(""?)(.*?)(?:\1))\:\s*(?:(""?)(.*?)(?:\3))\s*$");
-            if (res.Success)
+            var match = Regex.Match(message, @"^\*?\s*(?:(""?)(.*?)(?:\1))\:\s*(?:(""?)(.*?)(?:\3))\s*$");
+            if (match.Success)
             {
-                messageCommand = res.Groups[2].Value;
-                messageValue = res.Groups[4].Value;
+                messageCommand = match.Groups[2].Value;
+                messageValue = match.Groups[4].Value;
             }
             else
             {
@@ -338,13 +338,13 @@ namespace Torrelio.Net.At
                         var commandToSendIdentity = ExtractCommandIdentity(commandToSend);
 
                         //The response should be a message which could be parsed into a command value
-                        var messageContentAndResult = GetMessageContentAndResult(messages, out var result);
+                        var messageContent = GetMessageContentAndResult(messages, out var result);
                         // The content is only checked when the final result is OK. An OK reply
                         // with no content is still a success.
                         if (result == AtMessageResult.OK)
-                            if (!messageContentAndResult.Any() || ExtractCommaSeparatedValuesFromFirstMessage(
+                            if (!messageContent.Any() || ExtractCommaSeparatedValuesFromFirstMessage(
                                     commandToSendIdentity,
-                                    messageContentAndResult, out responseListContent))
+                                    messageContent, out responseListContent))
                                 return (ModuleOperationResult.Success, responseListContent);
                         //otherwise treat it as format error
 
@@ -390,8 +390,8 @@ namespace Torrelio.Net.At
             if (string.IsNullOrEmpty(command))
                 throw new ArgumentException("command is null or empty.");
 
-            var regex = Regex.Match(command, "^AT\\*([A-Za-z0-9]+)");
-            if (regex.Success) return regex.Value;
+            var match = Regex.Match(command, "^AT\\*([A-Za-z0-9]+)");
+            if (match.Success) return match.Value;
 
             throw new ArgumentException("Invalid syntax in command.");
         }
@@ -413,9 +413,9 @@ namespace Torrelio.Net.At
             // Regex.Split includes the capture group, so "AT*ANIP?" splits to ["", "ANIP", "?"]
             // and index 1 is the identity. A command without the "AT*" prefix gives a
             // single-element array.
-            var regex = Regex.Split(command, @"^AT\*([A-Za-z0-9]+)");
-            if (regex.Length > 1)
-                return regex[1];
+            var parts = Regex.Split(command, @"^AT\*([A-Za-z0-9]+)");
+            if (parts.Length > 1)
+                return parts[1];
 
             // These commands have no name after the prefix, so the whole command serves as the
             // identity.

@@ -17,7 +17,7 @@ namespace Torrelio.Net.At
         , IRestartService
         , IConfigurable
     {
-        private const int PrimeMultiplier = 103681;
+        private const int HashCodeSeed = 103681;
         private const int MaximumPasswordLength = 16;
         private const byte MinDhcpStartOffset = 1;
         private const byte MaxDhcpStartOffset = 247;
@@ -221,7 +221,7 @@ namespace Torrelio.Net.At
         /// Returns the hash code for this instance.
         /// </summary>
         /// <returns>A 32-bit signed integer hash code.</returns>
-        public override int GetHashCode() => PrimeMultiplier + EqualityComparer<PhysicalAddress>.Default.GetHashCode(ModuleAddress);
+        public override int GetHashCode() => HashCodeSeed + EqualityComparer<PhysicalAddress>.Default.GetHashCode(ModuleAddress);
 
         /// <summary>
         /// Determines whether the specified <see cref="AtModule">AtModule</see> is equal to this instance.
@@ -255,7 +255,7 @@ namespace Torrelio.Net.At
                 timeout -= stopWatch.Elapsed;
                 if (timeout.TotalMilliseconds <= 0)
                 {
-                    return await Task.FromResult<(ModuleOperationResult, IList<string>)>((ModuleOperationResult.Timeout, null));
+                    return (ModuleOperationResult.Timeout, null);
                 }
 
                 // ReSharper disable once MethodSupportsCancellation
@@ -365,7 +365,7 @@ namespace Torrelio.Net.At
                         // flag and no restart.
                         if (result == ModuleOperationResult.Success && StorePersistently)
                         {
-                            return result = await Restart(RestartMode.Standard, receiveTimeout, adapterLock);
+                            return await Restart(RestartMode.Standard, receiveTimeout, adapterLock);
                         }
 
                         return result;
@@ -391,7 +391,7 @@ namespace Torrelio.Net.At
 
             var stopWatch = new System.Diagnostics.Stopwatch();
             stopWatch.Start();
-            var networkAdapterCreated = false;
+            var networkAdapterLockCreated = false;
             // A caller that already holds the adapter lock passes it in. A lock created here is
             // released in the finally block, and a passed-in lock is never disposed here.
             if (networkAdapterLock == null)
@@ -399,7 +399,7 @@ namespace Torrelio.Net.At
                 using (var cancellationTokenSource = new CancellationTokenSource(timeout))
                 {
                     networkAdapterLock = await NetworkAdapterAccess.CreateNetworkAdapterLockAsync(_client.NetworkAdapter, _client.Destination, cancellationTokenSource.Token);
-                    networkAdapterCreated = true;
+                    networkAdapterLockCreated = true;
                 }
             }
 
@@ -409,12 +409,12 @@ namespace Torrelio.Net.At
                 timeout -= stopWatch.Elapsed;
                 if (timeout.TotalMilliseconds <= 0)
                 {
-                    return await Task.FromResult(ModuleOperationResult.Timeout);
+                    return ModuleOperationResult.Timeout;
                 }
 
                 var result = await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
                 {
-                    var (operationResult, _) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AMREBOOT", receiveTimeout, adapterLock);
+                    var (operationResult, _) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.Reboot, receiveTimeout, adapterLock);
                     return operationResult;
                 }, timeout, networkAdapterLock);
 
@@ -430,7 +430,7 @@ namespace Torrelio.Net.At
             }
             finally
             {
-                if (networkAdapterCreated)
+                if (networkAdapterLockCreated)
                 {
                     networkAdapterLock.Dispose();
                 }
@@ -447,7 +447,7 @@ namespace Torrelio.Net.At
             using (var cancellationTokenSource = new CancellationTokenSource(timeout))
             using (var networkAdapterLock = await NetworkAdapterAccess.CreateNetworkAdapterLockAsync(_client.NetworkAdapter, _client.Destination, cancellationTokenSource.Token))
             {
-                (operationResult, strings) = await AtCommand.SendCommandWaitForResponse(this, "AT*ANDHCPTAB?", timeout, networkAdapterLock);
+                (operationResult, strings) = await AtCommand.SendCommandWaitForResponse(this, AtCommand.DhcpTableQuery, timeout, networkAdapterLock);
             }
 
             if (operationResult == ModuleOperationResult.Success)
@@ -463,7 +463,7 @@ namespace Torrelio.Net.At
                         var (key, value) = AtCommand.ExtractCommandValue(item);
 
                         // ReSharper disable once InvertIf
-                        if (key == "ANDHCPTAB")
+                        if (key == AtCommand.DhcpTable)
                         {
                             var values = AtCommand.ExtractCommaSeparatedValues(value);
 
@@ -492,12 +492,12 @@ namespace Torrelio.Net.At
                 timeout -= stopWatch.Elapsed;
                 if (timeout.TotalMilliseconds <= 0)
                 {
-                    return await Task.FromResult(ModuleOperationResult.Timeout);
+                    return ModuleOperationResult.Timeout;
                 }
 
                 return await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
                 {
-                    var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT&F", receiveTimeout, adapterLock);
+                    var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.FactoryReset, receiveTimeout, adapterLock);
                     return result;
                 }, timeout, networkAdapterLock);
             }
@@ -508,7 +508,7 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             var listOfSupportedCommands = new List<string>();
-            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, "AT*", timeout, null);
+            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, AtCommand.SupportedCommands, timeout, null);
 
             if (result == ModuleOperationResult.Success)
             {
@@ -525,11 +525,11 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             var extractedInterfaces = new List<string>();
-            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, "AT*AMSI?", timeout, null);
+            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, AtCommand.SupportedInterfacesQuery, timeout, null);
 
             if (result == ModuleOperationResult.Success)
             {
-                extractedInterfaces = strings.Where(message => !AtCommand.TryExtractMessageResult(message, out _)).Select(item => AtCommand.ExtractCommandValue(item).Item2).ToList();
+                extractedInterfaces = strings.Where(message => !AtCommand.TryExtractMessageResult(message, out _)).Select(item => AtCommand.ExtractCommandValue(item).messageValue).ToList();
             }
 
             return (result, extractedInterfaces.AsReadOnly());
@@ -540,7 +540,7 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             var mode = AtRadioMode.AllOff;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "ATS1015?", timeout, null);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.RadioModeQuery, timeout, null);
 
             // ReSharper disable once InvertIf
             if (result == ModuleOperationResult.Success)
@@ -572,14 +572,14 @@ namespace Torrelio.Net.At
                 timeout -= stopWatch.Elapsed;
                 if (timeout.TotalMilliseconds <= 0)
                 {
-                    return await Task.FromResult(ModuleOperationResult.Timeout);
+                    return ModuleOperationResult.Timeout;
                 }
 
                 return await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
                 {
                     // ":D" writes the enum as its number; a mode whose value is 2 gives
                     // "ATS1015=2".
-                    var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{"ATS1015="}{mode:D}", receiveTimeout, adapterLock);
+                    var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{AtCommand.SetRadioMode}{mode:D}", receiveTimeout, adapterLock);
                     return result;
                 }, timeout, networkAdapterLock);
             }
@@ -596,7 +596,7 @@ namespace Torrelio.Net.At
 
             ThrowExceptionOnNegativeTimeout(timeout);
 
-            var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AMLI=" + _authentication.PasswordAsString, timeout, networkAdapterLock);
+            var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.SetLogin + _authentication.PasswordAsString, timeout, networkAdapterLock);
             return result;
         }
 
@@ -606,14 +606,14 @@ namespace Torrelio.Net.At
 
             ThrowExceptionOnNegativeTimeout(timeout);
 
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AMLI?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.LoginQuery, timeout, networkAdapterLock);
             // ReSharper disable once InvertIf
             if (result == ModuleOperationResult.Success)
             {
                 if (TryParseInteger(strings, 0, out var value))
                 {
                     // Only 1 counts as logged in; any other integer means not logged in.
-                    isLoggedIn = value == 1;
+                    isLoggedIn = value == AtCommand.ValueTrue;
 
                     return (result, isLoggedIn);
                 }
@@ -626,14 +626,14 @@ namespace Torrelio.Net.At
         {
             ThrowExceptionOnNegativeTimeout(timeout);
 
-            var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AMLO", timeout, networkAdapterLock);
+            var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.Logout, timeout, networkAdapterLock);
             return result;
         }
 
         public async Task<ModuleOperationResult> SetPassword(PasswordSecureObject authObj, TimeSpan timeout)
         {
             ThrowExceptionOnNegativeTimeout(timeout);
-            if (authObj != null && authObj.PasswordAsString.Length > 16)
+            if (authObj != null && authObj.PasswordAsString.Length > MaximumPasswordLength)
             {
                 throw new ArgumentException($"{nameof(authObj)} contains a password longer than {MaximumPasswordLength} characters.");
             }
@@ -648,14 +648,14 @@ namespace Torrelio.Net.At
                 timeout -= stopWatch.Elapsed;
                 if (timeout.TotalMilliseconds <= 0)
                 {
-                    return await Task.FromResult(ModuleOperationResult.Timeout);
+                    return ModuleOperationResult.Timeout;
                 }
 
                 var result = await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
                 {
                     // A null authObj sends an empty password. For example, password abc with
                     // StorePersistently false gives "AT*AMPW=abc,0".
-                    var (operationResult, _) = await AtCommand.SendCommandWaitForFirstResponse(this, string.Format(FormatPasswordCommand, "AT*AMPW=", authObj != null ? authObj.PasswordAsString : string.Empty, StorePersistently ? 1 : 0), receiveTimeout, adapterLock);
+                    var (operationResult, _) = await AtCommand.SendCommandWaitForFirstResponse(this, string.Format(FormatPasswordCommand, AtCommand.SetPassword, authObj != null ? authObj.PasswordAsString : string.Empty, StorePersistently ? AtCommand.ValueTrue : AtCommand.ValueFalse), receiveTimeout, adapterLock);
                     return operationResult;
                 }, timeout, networkAdapterLock);
 
@@ -706,9 +706,9 @@ namespace Torrelio.Net.At
             }
         }
 
-        private async Task<ModuleOperationResult> TryToAccessDeviceAsync(TimeSpan timout, NetworkAdapterLock networkAdapterLock)
+        private async Task<ModuleOperationResult> TryToAccessDeviceAsync(TimeSpan timeout, NetworkAdapterLock networkAdapterLock)
         {
-            var (operationResult, _) = await GetMacAddress(timout, networkAdapterLock);
+            var (operationResult, _) = await GetMacAddress(timeout, networkAdapterLock);
             return operationResult;
         }
 
@@ -768,7 +768,7 @@ namespace Torrelio.Net.At
         /// </summary>
         private void AssignAuthentication(PasswordSecureObject passwordSecureObject)
         {
-            if (passwordSecureObject != null && passwordSecureObject.PasswordAsString.Length > 16)
+            if (passwordSecureObject != null && passwordSecureObject.PasswordAsString.Length > MaximumPasswordLength)
             {
                 throw new ArgumentException($"{nameof(passwordSecureObject)} contains a password longer than {MaximumPasswordLength} characters.");
             }
@@ -776,7 +776,7 @@ namespace Torrelio.Net.At
             _authentication = passwordSecureObject;
         }
 
-        private async Task<ModuleOperationResult> SetDhcpModes(bool dhcpOnClient, DhcpServerMode dhcpOnServer, TimeSpan timeout, NetworkAdapterLock networkAdapterLock)
+        private async Task<ModuleOperationResult> SetDhcpModes(bool dhcpOnClient, DhcpServerMode dhcpServerMode, TimeSpan timeout, NetworkAdapterLock networkAdapterLock)
         {
             ThrowExceptionOnNegativeTimeout(timeout);
 
@@ -784,7 +784,7 @@ namespace Torrelio.Net.At
             {
                 // For example, DHCP client on, a server mode whose value is 2 and
                 // StorePersistently true give "AT*ANDHCP=1,2,1".
-                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{"AT*ANDHCP="}{(dhcpOnClient ? 1 : 0)},{dhcpOnServer:D},{(StorePersistently ? 1 : 0)}", receiveTimeout, adapterLock);
+                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{AtCommand.SetDhcpMode}{(dhcpOnClient ? AtCommand.ValueTrue : AtCommand.ValueFalse)},{dhcpServerMode:D},{(StorePersistently ? AtCommand.ValueTrue : AtCommand.ValueFalse)}", receiveTimeout, adapterLock);
                 return result;
             }, timeout, networkAdapterLock);
         }
@@ -793,25 +793,25 @@ namespace Torrelio.Net.At
         {
             ThrowExceptionOnNegativeTimeout(timeout);
 
-            var dhcpOnServer = DhcpServerMode.Disabled;
+            var dhcpServerMode = DhcpServerMode.Disabled;
             var dhcpOnClient = false;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*ANDHCP?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.DhcpModeQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 // The reply holds the client flag at index 0 (1 means on) and the server mode at
                 // index 1; both must parse for Success.
                 if (TryParseInteger(strings, 0, out var value))
                 {
-                    dhcpOnClient = value == 1;
+                    dhcpOnClient = value == AtCommand.ValueTrue;
                     if (TryParseInteger(strings, 1, out value))
                     {
-                        dhcpOnServer = (DhcpServerMode)value;
-                        return (result, dhcpOnClient, dhcpOnServer);
+                        dhcpServerMode = (DhcpServerMode)value;
+                        return (result, dhcpOnClient, dhcpServerMode);
                     }
                 }
             }
 
-            return (ModuleOperationResult.UnknownResult, dhcpOnClient, dhcpOnServer);
+            return (ModuleOperationResult.UnknownResult, dhcpOnClient, dhcpServerMode);
         }
 
         private async Task<ModuleOperationResult> SetDhcpStartOffset(byte dhcpStartOffset, TimeSpan timeout, NetworkAdapterLock networkAdapterLock)
@@ -826,7 +826,7 @@ namespace Torrelio.Net.At
 
             return await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
             {
-                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{"AT*ANDHCPSTA="}{dhcpStartOffset},{(StorePersistently ? 1 : 0)}", receiveTimeout, adapterLock);
+                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{AtCommand.SetDhcpStart}{dhcpStartOffset},{(StorePersistently ? AtCommand.ValueTrue : AtCommand.ValueFalse)}", receiveTimeout, adapterLock);
                 return result;
             }, timeout, networkAdapterLock);
         }
@@ -836,7 +836,7 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             byte dhcpStartOffset = 0;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*ANDHCPSTA?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.DhcpStartQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 // Anything other than a single value from 0 to 255 gives UnknownResult, with the
@@ -862,7 +862,7 @@ namespace Torrelio.Net.At
 
             return await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
             {
-                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{"AT*ANHN="}{name},{(StorePersistently ? 1 : 0)}", receiveTimeout, adapterLock);
+                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{AtCommand.SetHostname}{name},{(StorePersistently ? AtCommand.ValueTrue : AtCommand.ValueFalse)}", receiveTimeout, adapterLock);
                 return result;
             }, timeout, networkAdapterLock);
         }
@@ -872,7 +872,7 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             var name = string.Empty;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*ANHN?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.HostnameQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 // A reply with a count other than one still returns Success, with an empty
@@ -891,7 +891,7 @@ namespace Torrelio.Net.At
             ThrowExceptionOnNegativeTimeout(timeout);
 
             var name = string.Empty;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AMPNAME?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.ProductNameQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 if (strings.Count == 1)
@@ -900,7 +900,7 @@ namespace Torrelio.Net.At
                 }
                 else
                 {
-                    throw new System.IO.IOException($"Unexpected number of product names: Expected {1}, received {strings.Count}.");
+                    throw new System.IO.IOException($"Unexpected number of product names: Expected 1, received {strings.Count}.");
                 }
             }
 
@@ -1049,7 +1049,7 @@ namespace Torrelio.Net.At
             IReadOnlyList<VersionInfo> versionInfos = null;
 
             var versions = new List<VersionInfo>();
-            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, "AT*AILVIE?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, AtCommand.VersionQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 foreach (var item in strings)
@@ -1057,7 +1057,7 @@ namespace Torrelio.Net.At
                     if (!AtCommand.TryExtractMessageResult(item, out _))
                     {
                         var (command, key, value) = AtCommand.ExtractCommandKeyValue(item);
-                        if (command == "AILVIE")
+                        if (command == AtCommand.Version)
                         {
                             versions.Add(new VersionInfo(key, value));
                             continue;
@@ -1082,7 +1082,7 @@ namespace Torrelio.Net.At
             IPAddress ip = null;
             IPAddress subnet = null;
             IPAddress gateway = null;
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*ANIP?", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.IpQuery, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 // Only the IP is required. A missing or unparsable subnet or gateway becomes
@@ -1115,7 +1115,7 @@ namespace Torrelio.Net.At
             IPAddress ip = null;
             IPAddress subnet = null;
             IPAddress gateway = null;
-            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, "AT*AMSTAT=2", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForResponse(this, AtCommand.StatusVerboseQueryWithDynamicIpSuite, timeout, networkAdapterLock);
             if (result == ModuleOperationResult.Success)
             {
                 var statusResult = ModuleOperationResult.UnknownResult;
@@ -1132,26 +1132,26 @@ namespace Torrelio.Net.At
                     var (command, key, value) = AtCommand.ExtractCommandKeyValue(item);
                     // Any non-result line that is not an AMSTAT reply throws, rather than being
                     // skipped.
-                    if (command != "AMSTAT")
+                    if (command != AtCommand.Status)
                     {
                         throw new InvalidOperationException("Unexpected response to the AMSTAT=2 query.");
                     }
 
                     // An unparsable lease IP aborts the read. A missing "Dynamic IP Addr" line
                     // leaves ip null but does not fail the call.
-                    if (key == "Dynamic IP Addr" && !IPAddress.TryParse(value, out ip))
+                    if (key == AtCommand.DynamicIpAddressKey && !IPAddress.TryParse(value, out ip))
                     {
                         return (ModuleOperationResult.UnknownResult, ip, subnet, gateway);
                     }
 
                     // An unparsable gateway or netmask becomes IPAddress.None instead of failing;
                     // LoadConfiguration then turns None into null.
-                    if (key == "Dynamic Gateway" && !IPAddress.TryParse(value, out gateway))
+                    if (key == AtCommand.DynamicGatewayAddressKey && !IPAddress.TryParse(value, out gateway))
                     {
                         gateway = IPAddress.None;
                     }
 
-                    if (key == "Dynamic Netmask" && !IPAddress.TryParse(value, out subnet))
+                    if (key == AtCommand.DynamicSubnetMaskAddressKey && !IPAddress.TryParse(value, out subnet))
                     {
                         subnet = IPAddress.None;
                     }
@@ -1202,7 +1202,7 @@ namespace Torrelio.Net.At
 
             return await SendCommandWithOptionalLogin(async (receiveTimeout, adapterLock) =>
             {
-                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{"AT*ANIP="}{ip},{subnet},{gateway},{(StorePersistently ? 1 : 0)}", receiveTimeout, adapterLock);
+                var (result, _) = await AtCommand.SendCommandWaitForFirstResponse(this, $"{AtCommand.SetIpAddresses}{ip},{subnet},{gateway},{(StorePersistently ? AtCommand.ValueTrue : AtCommand.ValueFalse)}", receiveTimeout, adapterLock);
                 return result;
             }, timeout, networkAdapterLock);
         }
@@ -1213,7 +1213,7 @@ namespace Torrelio.Net.At
 
             ThrowExceptionOnNegativeTimeout(timeout);
 
-            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, "AT*AIMAC=0", timeout, networkAdapterLock);
+            var (result, strings) = await AtCommand.SendCommandWaitForFirstResponse(this, AtCommand.EthernetMacQuery, timeout, networkAdapterLock);
             // ReSharper disable once InvertIf
             if (result == ModuleOperationResult.Success)
             {
