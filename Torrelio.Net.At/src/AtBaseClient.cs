@@ -70,7 +70,7 @@ namespace Torrelio.Net.At
 				timeout -= stopWatch.Elapsed;
 				if (timeout.TotalMilliseconds <= 0)
 				{
-					return await Task.FromResult((ModuleOperationResult.Timeout, (AtMessages)null));
+					return (ModuleOperationResult.Timeout, null);
 				}
 
 				// If the token is already canceled, the body never runs and the await throws

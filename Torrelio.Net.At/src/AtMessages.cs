@@ -44,7 +44,7 @@ namespace Torrelio.Net.At
         /// Builds new read-only wrappers on every call. The lists are wrapped, not copied, so they
         /// reflect later adds.
         /// </summary>
-        public IReadOnlyDictionary<PhysicalAddress, IReadOnlyList<string>> Messages => ConvertDictonaryToReadOnly(_dictionary);
+        public IReadOnlyDictionary<PhysicalAddress, IReadOnlyList<string>> Messages => ConvertDictionaryToReadOnly(_dictionary);
 
         /// <summary>
         ///     Tries to add the message to _dictionary, and checks if the received message is the final result. In any case of
@@ -127,7 +127,7 @@ namespace Torrelio.Net.At
             return (null, null);
         }
 
-        private IReadOnlyDictionary<PhysicalAddress, IReadOnlyList<string>> ConvertDictonaryToReadOnly(
+        private IReadOnlyDictionary<PhysicalAddress, IReadOnlyList<string>> ConvertDictionaryToReadOnly(
             IDictionary<PhysicalAddress, IList<string>> dictionary)
         {
             var readOnlyDictionary =

@@ -117,9 +117,9 @@ namespace Torrelio.Net.At
                         NetworkAdapterAccess.UnlockAddressForSinglecastCommands(
                             ((AtBaseClient)sender).NetworkAdapter, e.Source);
 
-                        var hjModule = new ModuleDetectedEventArgs<IModule>(await AtModule
+                        var moduleDetectedEventArgs = new ModuleDetectedEventArgs<IModule>(await AtModule
                             .CreateAsync(((AtBaseClient)sender).NetworkAdapter, e.Source));
-                        OnModuleDetected(hjModule);
+                        OnModuleDetected(moduleDetectedEventArgs);
 
                     });
         }

@@ -367,7 +367,7 @@ namespace Torrelio.Net.At
             return CaptureDeviceList.Instance.Where(item =>
             {
                 PcapDevice pcapDevice = item as PcapDevice;
-                return pcapDevice != null && TryGetDeviceIPAddress(pcapDevice, out IPAddress address);
+                return pcapDevice != null && TryGetDeviceIPAddress(pcapDevice, out _);
             }).Select(item =>
             {
                 return new NetworkAdapter((PcapDevice)item);
@@ -420,8 +420,8 @@ namespace Torrelio.Net.At
         /// <param name="e">The event data.</param>
         protected virtual void OnAtClosed(AtClosedEventArgs e)
         {
-            EventHandler<AtClosedEventArgs> atMessageReceived = AtClosedReceived;
-            atMessageReceived?.Invoke(this, e);
+            EventHandler<AtClosedEventArgs> atClosedReceived = AtClosedReceived;
+            atClosedReceived?.Invoke(this, e);
         }
 
         public override bool Equals(object obj)

@@ -31,7 +31,7 @@ namespace Torrelio.Net.At
             if (networkAdapter == null) throw new ArgumentNullException(nameof(networkAdapter));
             if (destination == null) throw new ArgumentNullException(nameof(destination));
 
-            return await _networkAdapterLockManagers.GetOrAdd(networkAdapter, address => new NetworkAdapterLockManager(address)).CreateNetworkAdapterLockAsync(destination, cancellationToken);
+            return await _networkAdapterLockManagers.GetOrAdd(networkAdapter, adapter => new NetworkAdapterLockManager(adapter)).CreateNetworkAdapterLockAsync(destination, cancellationToken);
         }
 
         public static void RemoveLock(NetworkAdapter networkAdapter, PhysicalAddress destination)
@@ -41,7 +41,7 @@ namespace Torrelio.Net.At
 
             // GetOrAdd here means removing a lock on an adapter never locked creates a fresh
             // manager, which then throws InvalidOperationException because it holds no lock.
-            _networkAdapterLockManagers.GetOrAdd(networkAdapter, address => new NetworkAdapterLockManager(address)).RemoveLock(destination);
+            _networkAdapterLockManagers.GetOrAdd(networkAdapter, adapter => new NetworkAdapterLockManager(adapter)).RemoveLock(destination);
         }
 
         public static void UnlockAddressForSinglecastCommands(NetworkAdapter networkAdapter, PhysicalAddress destination)
@@ -50,12 +50,12 @@ namespace Torrelio.Net.At
             if (destination == null) throw new ArgumentNullException(nameof(destination));
 
             // Has no effect unless a broadcast lock is currently held on this adapter.
-            _networkAdapterLockManagers.GetOrAdd(networkAdapter, address => new NetworkAdapterLockManager(address)).UnlockAddressForSinglecastCommands(destination);
+            _networkAdapterLockManagers.GetOrAdd(networkAdapter, adapter => new NetworkAdapterLockManager(adapter)).UnlockAddressForSinglecastCommands(destination);
         }
 
         private class NetworkAdapterLockManager
         {
-            private readonly NetworkAdapter _source;
+            private readonly NetworkAdapter _networkAdapter;
 
             private object _instanceLock = new object();
 
@@ -63,7 +63,7 @@ namespace Torrelio.Net.At
             /// Stores all requests for locking requests that need to wait.
             /// This queue has to be synchronized with <see cref="_instanceLock"/>.
             /// </summary>
-            private readonly Queue<(TaskCompletionSource<NetworkAdapterLock> Tsc, PhysicalAddress Destination)>
+            private readonly Queue<(TaskCompletionSource<NetworkAdapterLock> Tcs, PhysicalAddress Destination)>
                 _queueForLockRequests = new Queue<(TaskCompletionSource<NetworkAdapterLock>, PhysicalAddress)>();
 
             private NetworkAdapterLock _broadcastLock;
@@ -74,7 +74,7 @@ namespace Torrelio.Net.At
 
             public NetworkAdapterLockManager(NetworkAdapter networkAdapter)
             {
-                _source = networkAdapter ?? throw new ArgumentNullException(nameof(networkAdapter));
+                _networkAdapter = networkAdapter ?? throw new ArgumentNullException(nameof(networkAdapter));
             }
 
             /// <summary>
@@ -87,7 +87,7 @@ namespace Torrelio.Net.At
                 {
                     // Canceled requests are dropped here rather than when canceled, so they never
                     // hold up the requests behind them.
-                    while (_queueForLockRequests.Any() && _queueForLockRequests.Peek().Tsc.Task.IsCanceled) { _queueForLockRequests.Dequeue(); }
+                    while (_queueForLockRequests.Any() && _queueForLockRequests.Peek().Tcs.Task.IsCanceled) { _queueForLockRequests.Dequeue(); }
 
                     bool nextRequestExists = _queueForLockRequests.Any();
                     if (!nextRequestExists) return;
@@ -103,8 +103,8 @@ namespace Torrelio.Net.At
                         if (singlecastRunning) return;
 
                         _ = _queueForLockRequests.Dequeue();
-                        _broadcastLock = new NetworkAdapterLock(_source, nextDestination);
-                        _source.BeginCommunication();
+                        _broadcastLock = new NetworkAdapterLock(_networkAdapter, nextDestination);
+                        _networkAdapter.BeginCommunication();
                         nextTcs.SetResult(_broadcastLock);
                         LockIfUnlocked();
                         return;
@@ -122,7 +122,7 @@ namespace Torrelio.Net.At
                     if (broadcastRunning && !destinationAddressUnlockedForSinglecast)
                     {
                         _ = _queueForLockRequests.Dequeue();
-                        nextTcs.SetException(new NetworkAdapterBusyException($"The address {nextDestination} was not unlocked for singlecasting on adapter {_source}."));
+                        nextTcs.SetException(new NetworkAdapterBusyException($"The address {nextDestination} was not unlocked for singlecasting on adapter {_networkAdapter}."));
                         LockIfUnlocked();
                         return;
                     }
@@ -131,11 +131,11 @@ namespace Torrelio.Net.At
                     // the running broadcast.
                     _ = _queueForLockRequests.Dequeue();
 
-                    var exclusiveSinglecastLock = new NetworkAdapterLock(_source, nextDestination);
+                    var exclusiveSinglecastLock = new NetworkAdapterLock(_networkAdapter, nextDestination);
                     _acquiredSinglecastLocks.Add(exclusiveSinglecastLock);
                     // Every granted lock calls BeginCommunication once, matched by one
                     // EndCommunication in RemoveLock.
-                    _source.BeginCommunication();
+                    _networkAdapter.BeginCommunication();
                     nextTcs.SetResult(exclusiveSinglecastLock);
                     LockIfUnlocked();
                 }
@@ -147,7 +147,7 @@ namespace Torrelio.Net.At
 
                 // Continuations run off the instance lock, so disposing the registration never
                 // waits for a callback that waits for the lock.
-                var requestTask = new TaskCompletionSource<NetworkAdapterLock>(TaskCreationOptions.RunContinuationsAsynchronously);
+                var requestTcs = new TaskCompletionSource<NetworkAdapterLock>(TaskCreationOptions.RunContinuationsAsynchronously);
                 // Cancellation takes the instance lock so it cannot race with LockIfUnlocked
                 // completing the same request; TrySetCanceled leaves an already granted lock
                 // untouched. The registration is removed once the request is done.
@@ -155,17 +155,17 @@ namespace Torrelio.Net.At
                 {
                     var tcs = (TaskCompletionSource<NetworkAdapterLock>)tcsAsObject;
                     lock (_instanceLock) { _ = tcs.TrySetCanceled(); }
-                }, requestTask);
+                }, requestTcs);
 
                 lock (_instanceLock)
                 {
-                    _queueForLockRequests.Enqueue((requestTask, destination));
+                    _queueForLockRequests.Enqueue((requestTcs, destination));
                 }
 
                 // Runs outside the enqueue lock because it takes the lock itself; with other
                 // requests ahead, the new one waits for a later RemoveLock.
                 LockIfUnlocked();
-                return await requestTask.Task;
+                return await requestTcs.Task;
             }
 
             public void RemoveLock(PhysicalAddress destination)
@@ -180,7 +180,7 @@ namespace Torrelio.Net.At
                     bool broadcastDestinationRemoved = destination.Equals(_broadcastLock?.Destination);
                     if (broadcastDestinationRemoved)
                     {
-                        _source.EndCommunication();
+                        _networkAdapter.EndCommunication();
                         _broadcastLock = null;
                         // Unlocked addresses only apply to the broadcast that was running, so the
                         // next broadcast starts with none.
@@ -192,7 +192,7 @@ namespace Torrelio.Net.At
                         var exclusiveSinglecastLock = _acquiredSinglecastLocks.FirstOrDefault(item => item.Destination.Equals(destination));
                         if (exclusiveSinglecastLock != null)
                         {
-                            _source.EndCommunication();
+                            _networkAdapter.EndCommunication();
                             _ = _acquiredSinglecastLocks.Remove(exclusiveSinglecastLock);
                             removalSuccessful = true;
                         }
@@ -200,7 +200,7 @@ namespace Torrelio.Net.At
                 }
 
                 // Thrown after the instance lock is released; no state has changed in this case.
-                if (!removalSuccessful) throw new InvalidOperationException($"There was no lock for {destination} on adapter {_source.GetDeviceName()}.");
+                if (!removalSuccessful) throw new InvalidOperationException($"There was no lock for {destination} on adapter {_networkAdapter.GetDeviceName()}.");
 
                 // Releasing a lock may let the queue head proceed, for example a broadcast waiting
                 // for the last singlecast lock.
