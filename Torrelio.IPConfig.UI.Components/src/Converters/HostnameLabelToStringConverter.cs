@@ -37,10 +37,10 @@ namespace Torrelio.IPConfig.UI.Components.Converters
             if (targetType != typeof(string))
                 throw new ArgumentException("The target type must be String, not " + targetType?.Name + ".");
 
-            string str = (String)value;
+            string label = (String)value;
 
             // When accepted, null and empty input are both written back as an empty string.
-            if (str == null)
+            if (label == null)
             {
                 if (AcceptNullAsLabel)
                     return String.Empty;
@@ -48,7 +48,7 @@ namespace Torrelio.IPConfig.UI.Components.Converters
                     return DependencyProperty.UnsetValue;
             }
 
-            if (str == String.Empty)
+            if (label == String.Empty)
             {
                 if (AcceptEmptyStringAsLabel)
                     return String.Empty;
@@ -59,7 +59,7 @@ namespace Torrelio.IPConfig.UI.Components.Converters
             // Accepts one host name label: 1 to 63 letters, digits or hyphens, starting with a
             // letter or digit. For example, "plc-1" passes, while "-plc" and "plc.local" fail.
             const string hostnameLabelRegexPattern = @"^(?=.{1,63}$)([A-Za-z0-9]([A-Za-z0-9]|-){0,62})$";
-            if (!Regex.IsMatch(str, hostnameLabelRegexPattern))
+            if (!Regex.IsMatch(label, hostnameLabelRegexPattern))
                 return DependencyProperty.UnsetValue;
 
             return value;
