@@ -207,7 +207,7 @@ namespace Torrelio.Net.At
 					OnModuleResponseReceived(new AtModuleCommandResponseEventArgs(response, e.Source));
 
 					// Set final outcome.
-					resultOfOperation = success.Value ? ModuleOperationResult.Completed : ModuleOperationResult.InternalError;
+					resultOfOperation = success.Value ? ModuleOperationResult.Success : ModuleOperationResult.InternalError;
 
 					try
 					{

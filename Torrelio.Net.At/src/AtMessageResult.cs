@@ -6,7 +6,6 @@ namespace Torrelio.Net.At
     internal enum AtMessageResult
     {
         OK,
-        Ok = OK,
         Error,
     }
 }

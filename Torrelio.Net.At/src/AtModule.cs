@@ -1125,7 +1125,7 @@ namespace Torrelio.Net.At
                 {
                     if (AtCommand.TryExtractMessageResult(item, out var messageResult))
                     {
-                        statusResult = messageResult == AtMessageResult.Ok ? ModuleOperationResult.Success : ModuleOperationResult.UnknownResult;
+                        statusResult = messageResult == AtMessageResult.OK ? ModuleOperationResult.Success : ModuleOperationResult.UnknownResult;
                         continue;
                     }
 

@@ -61,7 +61,7 @@ namespace Torrelio.Net.At
 				Destination, command, timeout, cancellationToken, networkAdapterLock);
 			// Lines are returned only on Completed, taken from the first entry of Messages. Any
 			// other result gives null.
-			return (resultOfOperation, resultOfOperation == ModuleOperationResult.Completed ?
+			return (resultOfOperation, resultOfOperation == ModuleOperationResult.Success ?
 				responses.Messages.First().Value.ToList() : null);
 		}
 	}

@@ -187,7 +187,7 @@ namespace Torrelio.Net.Hicp
                 case ShicpDiscoverResponseKey.KeySubnet:
                 case ShicpDiscoverResponseKey.KeyGateway:
                     if (NativeMethods.GetPayload(key, moduleId, out outPayload, false) ==
-                        HicpResult.Ok)
+                        HicpResult.Success)
                     {
                         // The native payload is passed straight to IPAddress, which takes the
                         // value in network byte order as stored in memory.
@@ -227,7 +227,7 @@ namespace Torrelio.Net.Hicp
             // KeyNotFoundError is treated like Ok, so a device that does not report DHCP state is
             // read as DHCP disabled if the payload stays zero; the raw result is still returned so
             // callers can tell.
-            if (result == HicpResult.Ok || result == HicpResult.KeyNotFoundError)
+            if (result == HicpResult.Success || result == HicpResult.KeyNotFoundError)
             {
                 dhcpMode = dhcpState != DhcpDisabled;
             }
@@ -274,7 +274,7 @@ namespace Torrelio.Net.Hicp
         {
             using (var responseReceivedSignal = new ManualResetEvent(false))
             {
-                var operationResult = ModuleOperationResult.OtherError;
+                var operationResult = ModuleOperationResult.Failed;
                 // Any response from this module ends the wait, not just successResponse; a
                 // different reply is mapped to an error result instead of being ignored.
                 EventHandler<ResponseEventArgs> responseReceivedHandler = (_, e) =>
@@ -288,7 +288,7 @@ namespace Torrelio.Net.Hicp
                 ModuleResponseReceived += responseReceivedHandler;
                 var result = sendCommandFunction.Invoke();
                 // A failed send returns at once without waiting, since no reply is expected.
-                if (result != HicpResult.Ok)
+                if (result != HicpResult.Success)
                 {
                     operationResult = HicpResultToModuleOperationResult(result);
                 }
@@ -316,24 +316,24 @@ namespace Torrelio.Net.Hicp
             switch (hicpResult)
             {
                 case HicpResult.NotStartedError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.SocketError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.NoDevicesError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.KeyNotFoundError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.WrongTypeOfKeyError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.TooLongStringError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case HicpResult.AuthenticationError:
-                    return ModuleOperationResult.AuthenticationError;
+                    return ModuleOperationResult.AuthenticationRejected;
                 case HicpResult.UnknownError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
             }
 
-            return ModuleOperationResult.OtherError;
+            return ModuleOperationResult.Failed;
         }
 
         /// <summary>
@@ -347,34 +347,34 @@ namespace Torrelio.Net.Hicp
             switch (responseMessage)
             {
                 case ResponseMessage.ModuleDetected:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.ConfigurationReceived:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.RequestRejected:
-                    return ModuleOperationResult.OperationError;
+                    return ModuleOperationResult.Rejected;
                 case ResponseMessage.AuthenticationFailed:
-                    return ModuleOperationResult.AuthenticationError;
+                    return ModuleOperationResult.AuthenticationRejected;
                 case ResponseMessage.AuthenticationRequired:
                     return ModuleOperationResult.AuthenticationRequired;
                 case ResponseMessage.UnsupportedMessage:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.WinkReceived:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.RestartReceived:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.PingReceived:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
                 case ResponseMessage.HostNameTooLong:
-                    return ModuleOperationResult.OperationError;
+                    return ModuleOperationResult.Rejected;
                 case ResponseMessage.PasswordTooLong:
-                    return ModuleOperationResult.OperationError;
+                    return ModuleOperationResult.Rejected;
                 case ResponseMessage.ConfigurationRejected:
-                    return ModuleOperationResult.OperationError;
+                    return ModuleOperationResult.Rejected;
                 case ResponseMessage.InternalError:
-                    return ModuleOperationResult.OtherError;
+                    return ModuleOperationResult.Failed;
             }
 
-            return ModuleOperationResult.OtherError;
+            return ModuleOperationResult.Failed;
         }
     }
 }

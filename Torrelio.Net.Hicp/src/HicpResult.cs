@@ -6,8 +6,6 @@ namespace Torrelio.Net.Hicp
     public enum HicpResult
     {
         Success,
-        Ok = Success,
-        OkResult = Success,
         NotStartedError,
         SocketError,
         NoDevicesError,

@@ -39,7 +39,7 @@ namespace Torrelio.Net.Hicp
                 throw new ObjectDisposedException(base.GetType().FullName);
             }
             result = NativeMethods.HicpGetNumberOfNics(out nicCount);
-            if (result == HicpResult.OkResult)
+            if (result == HicpResult.Success)
             {
                 uint index = 0;
                 while (index < nicCount)

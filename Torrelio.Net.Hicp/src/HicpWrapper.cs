@@ -50,10 +50,10 @@ namespace Torrelio.Net.Hicp
                 {
                     // A response without an IP address payload is ignored and no event is raised.
                     result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyIpAddress, id, out ipAddress, false);
-                    if (result == HicpResult.OkResult)
+                    if (result == HicpResult.Success)
                     {
                         result = NativeMethods.GetPayload(ShicpDiscoverResponseKey.KeyShicp, id, out shicpKeyValue);
-                        if ((result == HicpResult.OkResult) || (result == HicpResult.KeyNotFoundError))
+                        if ((result == HicpResult.Success) || (result == HicpResult.KeyNotFoundError))
                         {
                             // ShicpModule only when the Shicp key exists and is non-zero; a
                             // missing key or zero means HicpModule.

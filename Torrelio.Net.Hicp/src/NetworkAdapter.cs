@@ -19,7 +19,7 @@ namespace Torrelio.Net.Hicp
             var result =
                 NativeMethods.HicpGetNicInfo(index, out var ipRaw, out var macIdRaw, sb, 128);
 
-            if (result == HicpResult.Ok)
+            if (result == HicpResult.Success)
             {
                 // The native call returns the address in host order, while IPAddress(long) expects
                 // network order, so the bytes are swapped on little endian hosts.

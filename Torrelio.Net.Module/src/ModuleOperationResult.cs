@@ -6,15 +6,11 @@ namespace Torrelio.Net.Module
     public enum ModuleOperationResult
     {
         Success,
-        Completed = Success,
         Timeout,
         AuthenticationRequired,
         Rejected,
-        OperationError = Rejected,
         AuthenticationRejected,
-        AuthenticationError = AuthenticationRejected,
         Failed,
-        OtherError = Failed,
         InternalError,
         ChecksumError,
         Unknown,

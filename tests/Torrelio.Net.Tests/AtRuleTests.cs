@@ -49,7 +49,7 @@ namespace Torrelio.Net.Tests
         public void TryExtractMessageResult_Message_OnlyExactOkAndErrorAreFinalResults(string message, bool isResult, bool isOk)
         {
             Assert.Equal(isResult, AtCommand.TryExtractMessageResult(message, out var result));
-            Assert.Equal(isOk, result == AtMessageResult.Ok);
+            Assert.Equal(isOk, result == AtMessageResult.OK);
         }
 
         [Theory]

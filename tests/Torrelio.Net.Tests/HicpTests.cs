@@ -286,7 +286,7 @@ namespace Torrelio.Net.Tests
                 module.Hostname = "intruder";
                 module.Authentication = password == null ? null : new PasswordSecureObject(password);
 
-                Assert.Equal(ModuleOperationResult.AuthenticationError, await ((IConfigurable)module).ApplyConfiguration(Timeout));
+                Assert.Equal(ModuleOperationResult.AuthenticationRejected, await ((IConfigurable)module).ApplyConfiguration(Timeout));
                 Assert.Equal(hostname, _devices[mac].Get("host"));
             }
         }
@@ -301,7 +301,7 @@ namespace Torrelio.Net.Tests
                 module.Authentication = new PasswordSecureObject("secret");
                 module.Hostname = "much-too-long";
 
-                Assert.Equal(ModuleOperationResult.OperationError, await module.ApplyConfiguration(Timeout));
+                Assert.Equal(ModuleOperationResult.Rejected, await module.ApplyConfiguration(Timeout));
                 Assert.Equal(hostname, _devices[HicpDevicesFixture.Protected].Get("host"));
             }
         }
@@ -332,7 +332,7 @@ namespace Torrelio.Net.Tests
             }
 
             var started = DateTime.UtcNow;
-            Assert.Equal(ModuleOperationResult.OtherError, await module.ApplyConfiguration(Timeout));
+            Assert.Equal(ModuleOperationResult.Failed, await module.ApplyConfiguration(Timeout));
             Assert.True(DateTime.UtcNow - started < Timeout);
         }
     }
